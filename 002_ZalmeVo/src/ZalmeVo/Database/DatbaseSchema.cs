@@ -1,0 +1,12 @@
+namespace ZalmeVo.Database
+{
+    /// <summary>
+    /// Table names are built from a shared prefix; Settings yields "plugin_belnetia3_settings".
+    /// </summary>
+    public class DatbaseSchema
+    {
+        private static string BaseTableName => "plugin_belnetia3_";
+
+        public static string Settings => BaseTableName + "settings";
+    }
+}

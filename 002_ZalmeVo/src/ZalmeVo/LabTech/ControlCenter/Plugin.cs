@@ -1,0 +1,116 @@
+using System;
+using System.Windows.Controls;
+using LabTech.Interfaces;
+using ZalmeVo.Core;
+using ZalmeVo.Dashboard.Navigation;
+using ZalmeVo.Properties;
+using Convert = System.Convert;
+
+namespace ZalmeVo.LabTech.ControlCenter
+{
+    /// <summary>
+    /// Host entry point; compatibility, install, remove and license checks all return true with no
+    /// side effects.
+    /// </summary>
+    public class Plugin : IPlugin
+    {
+        public bool IsCompatible(IControlCenter host)
+        {
+            return true;
+        }
+
+        public bool Install(IControlCenter host)
+        {
+            return true;
+        }
+
+        public bool Remove(IControlCenter host)
+        {
+            return true;
+        }
+
+        public bool IsLicensed(IControlCenter host)
+        {
+            return true;
+        }
+
+        public bool IsLicensed()
+        {
+            return true;
+        }
+
+        #region  Properties
+
+        public string Name => Resources.PluginName;
+
+        public string Author => Resources.PluginAuthor;
+
+        /// <summary>
+        /// Throws FormatException if the resource text is not a whole number.
+        /// </summary>
+        public int Version => Convert.ToInt32(Resources.PluginVersion);
+
+        public string About => Resources.PluginAbout;
+
+        public string hMD5 { get; set; }
+
+        public string Filename { get; set; }
+
+        #endregion //  Properties
+    }
+
+    /// <summary>
+    /// Static shared state set up by the host and read by the dashboards; none of it is initialized
+    /// here.
+    /// </summary>
+    public class ControlCenterInstance
+    {
+        public static Dashboard.DashboardWindow MainWindow { get; set; }
+        public static DashboardNavigationUserControl DashboardNavigationUserControl { get; set; }
+        public static Random RandomNumberGenerator { get; set; }
+        // ReSharper disable once InconsistentNaming
+        public static IDatabaseAccess DatabaseAccess { get; set; }
+        public static IControlCenter6 ControlCenter6 { get; set; }
+        public static bool UseMockData { get; set; }
+        public static Api.ApiModel ApiModel { get; set; }
+        public static bool IsInitialized { get; set; }
+        public static Tabs.Computer.Navigation.ComputerTabNavigationUserControl ComputersTabNavigationUserControl { get; set; }
+        public static string UserId { get; set; }
+        private static string _userSecClientsList;
+        /// <summary>
+        /// Runs a query on every read, so the value is always current; the result is a
+        /// comma-separated list of client ids, empty when the user has no rows.
+        /// </summary>
+        public static string UserSecClientsList {
+            get {
+                // UserId is escaped because it goes into the SQL text; a null UserId gives an
+                // empty quoted value.
+                string clientSearchList = $"SELECT DISTINCT ClientId FROM usersec WHERE UserID = '{EscapeSqlString(UserId)}'";
+                _userSecClientsList = string.Join(",", ControlCenter6.GetValues(clientSearchList).ToArray());
+                return _userSecClientsList;
+            }
+            }
+        private static string _userSecComputersList;
+        /// <summary>
+        /// Same as UserSecClientsList but for computer ids, also queried on each read.
+        /// </summary>
+        public static string UserSecComputerList
+        {
+            get
+            {
+                string clientSearchList = $"SELECT DISTINCT ComputerId FROM usersec WHERE UserID = '{EscapeSqlString(UserId)}'";
+                _userSecComputersList = string.Join(",", ControlCenter6.GetValues(clientSearchList).ToArray());
+                return _userSecComputersList;
+            }
+        }
+
+        /// <summary>
+        /// Doubles backslashes first, then single quotes, so the added characters are not escaped
+        /// again; for example, a\'b becomes a\\''b. Null stays null.
+        /// </summary>
+        private static string EscapeSqlString(string value)
+        {
+            return value?.Replace("\\", "\\\\").Replace("'", "''");
+        }
+    }
+}
