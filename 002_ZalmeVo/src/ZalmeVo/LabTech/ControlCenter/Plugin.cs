@@ -9,57 +9,6 @@ using Convert = System.Convert;
 namespace ZalmeVo.LabTech.ControlCenter
 {
     /// <summary>
-    /// Host entry point; compatibility, install, remove and license checks all return true with no
-    /// side effects.
-    /// </summary>
-    public class Plugin : IPlugin
-    {
-        public bool IsCompatible(IControlCenter host)
-        {
-            return true;
-        }
-
-        public bool Install(IControlCenter host)
-        {
-            return true;
-        }
-
-        public bool Remove(IControlCenter host)
-        {
-            return true;
-        }
-
-        public bool IsLicensed(IControlCenter host)
-        {
-            return true;
-        }
-
-        public bool IsLicensed()
-        {
-            return true;
-        }
-
-        #region  Properties
-
-        public string Name => Resources.PluginName;
-
-        public string Author => Resources.PluginAuthor;
-
-        /// <summary>
-        /// Throws FormatException if the resource text is not a whole number.
-        /// </summary>
-        public int Version => Convert.ToInt32(Resources.PluginVersion);
-
-        public string About => Resources.PluginAbout;
-
-        public string hMD5 { get; set; }
-
-        public string Filename { get; set; }
-
-        #endregion //  Properties
-    }
-
-    /// <summary>
     /// Static shared state set up by the host and read by the dashboards; none of it is initialized
     /// here.
     /// </summary>
