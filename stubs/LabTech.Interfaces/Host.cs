@@ -13,6 +13,7 @@ namespace LabTech.Interfaces
 
     public interface IControlCenter5 : IControlCenter
     {
+        Form OpenComputerScreen(int computerId, string sectionName);
     }
 
     public interface IDatabaseAccess

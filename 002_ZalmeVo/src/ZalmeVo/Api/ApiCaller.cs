@@ -31,7 +31,7 @@ namespace ZalmeVo.Api
         /// </summary>
         private readonly IDictionary<string, string> _errorMessages;
         private bool _credentialsInvalid;
-        readonly string BelnetiaApiBaseUrl = "https://unityapi.belnetiacloudav.com";
+        readonly string BelnetiaApiBaseUrl = Core.Config.ConfigManager.GetSetting("BelnetiaApiBaseUrl") ?? "https://unityapi.belnetiacloudav.com";
         
         public ApiCaller(ApiModel model)
         {
@@ -81,6 +81,8 @@ namespace ZalmeVo.Api
 
                     _model.Load(false);
 
+                    // Adding the header again would send both tokens joined in one header.
+                    request.Parameters.RemoveAll(p => p.Name == "Authorization");
                     request.AddHeader("Authorization", "Bearer " + _model.ApiAccessTokenResponse.AccessToken);
 
                     response = client.Execute(request);

@@ -29,9 +29,8 @@ namespace ZalmeVo.Database
         public ClientsRepository( IDatabaseAccess host )
         {
             _host = host;
-            // The context uses the static ControlCenterInstance accessor, not the host passed to
-            // this constructor.
-            _databaseContext = new DatabaseContext( ControlCenterInstance.DatabaseAccess, Resources.AesKey, Resources.AesIV );
+            // The context uses the host passed to this constructor.
+            _databaseContext = new DatabaseContext( host, Resources.AesKey, Resources.AesIV );
         }
         #endregion
 

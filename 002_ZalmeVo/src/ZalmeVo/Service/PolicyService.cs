@@ -8,7 +8,10 @@ using ZalmeVo.Api.Models;
 using ZalmeVo.Dashboard.Clients;
 using ZalmeVo.Dashboard.Computers;
 using ZalmeVo.Dashboard.Computers.Interfaces;
-using ZalmeVo.LabTech;
+using ControlCenter = ZalmeVo.LabTech.ControlCenter;
+using Shared.Models;
+using ZalmeVo.Core;
+using ZalmeVo.Core.Database;
 using Shared.Core.Logging;
 using LabTech.Interfaces;
 
@@ -301,6 +304,120 @@ namespace ZalmeVo.Service
                 return policy;
             }
             catch { return null; }
+        }
+
+        /// <summary>
+        /// The names of the policies that every site of the computers offers, in the order of the
+        /// first site's list; for computers of one site, simply that site's policies.
+        /// </summary>
+        public static IList<string> GetPolicyNamesForComputers(IList<DashboardComputersComputer> computers)
+        {
+            var apiCaller = new ApiCaller(ControlCenter.ControlCenterInstance.ApiModel);
+            List<string> names = null;
+
+            foreach (var siteId in computers.Select(c => c.BelnetiaSiteId).Distinct())
+            {
+                var siteNames = apiCaller.GetSitePolicies(siteId).Select(p => p.PolicyName).ToList();
+                names = names == null ? siteNames : names.Intersect(siteNames).ToList();
+            }
+
+            return names ?? new List<string>();
+        }
+
+        /// <summary>
+        /// Assigns the policy of this name, site by site, to the computers' endpoints through the
+        /// API, marks their plugin_belnetia3_computers rows as having a computer-level policy, and
+        /// writes their plugin_belnetia3_computer_policies rows. With hours, the assignment is
+        /// temporary: the row keeps the policy to go back to and the UTC expiry at which
+        /// Sync2.ResetTempPolicies reverts it. Without hours, the row holds the policy as
+        /// permanent, so no earlier temporary assignment reverts it. The endpoints are polled so
+        /// they fetch the policy at once. Computers without an endpoint cannot take a policy; their
+        /// names are returned. An API failure throws and leaves that site's rows unchanged.
+        /// </summary>
+        public static IList<string> AssignComputerPolicy(IList<DashboardComputersComputer> computers, string policyName, int? temporaryHours)
+        {
+            var apiCaller = new ApiCaller(ControlCenter.ControlCenterInstance.ApiModel);
+            var db = ControlCenter.ControlCenterInstance.DatabaseAccess;
+            var computerPolicyEditor = new DatabaseEditor("plugin_belnetia3_computer_policies", typeof(PluginBelnetia3ComputerPolicy), db);
+
+            foreach (var siteId in computers.Select(c => c.BelnetiaSiteId).Distinct())
+            {
+                var computersInSite = computers.Where(c => c.BelnetiaSiteId == siteId && !string.IsNullOrEmpty(c.EndpointId)).ToList();
+                if (!computersInSite.Any())
+                {
+                    continue;
+                }
+
+                var sitePolicies = apiCaller.GetSitePolicies(siteId);
+                var policy = sitePolicies.First(p => p.PolicyName == policyName);
+
+                apiCaller.SetComputerPolicy(siteId, policy.PolicyId, computersInSite.Select(c => c.EndpointId).ToList());
+
+                foreach (var computer in computersInSite)
+                {
+                    db.ParameterizedNonQuery(new ParameterizedQuery
+                    {
+                        Query = "UPDATE `plugin_belnetia3_computers` SET `ComputerLevelPolicySetting`=1, `PolicyName`=@PolicyName WHERE `ComputerId`=@ComputerId;",
+                        Parameters = new List<IQueryParameter>
+                        {
+                            new QueryParameter("@PolicyName", policy.PolicyName),
+                            new QueryParameter("@ComputerId", computer.ComputerId.ToString())
+                        }
+                    });
+
+                    var computerPolicy = new PluginBelnetia3ComputerPolicy
+                    {
+                        ComputerId = computer.ComputerId,
+                        BelnetiaSiteId = siteId,
+                        EndpointId = computer.EndpointId,
+                        Is64Bit = computer.Is64Bit,
+                        IsPolicyAssignmentTemporary = temporaryHours.HasValue,
+                        CurrentlyAssignedPolicyId = policy.PolicyId,
+                        CurrentlyAssignedPolicyName = policy.PolicyName,
+                        PreviouslyAssignedPolicyId = "",
+                        PreviouslyAssignedPolicyName = "",
+                        TemporaryPolicyExpireTimeUtc = DateTime.MinValue
+                    };
+
+                    if (temporaryHours.HasValue)
+                    {
+                        SetPolicyToRevertTo(computerPolicy, computer, sitePolicies, db);
+                        computerPolicy.TemporaryPolicyExpireTimeUtc = DateTime.UtcNow.AddHours(temporaryHours.Value);
+                    }
+
+                    computerPolicyEditor.Insert(computerPolicy, true);
+
+                    BelnetiaAction.PollManagementConsole(db as IControlCenter5, computer);
+                }
+            }
+
+            return computers.Where(c => string.IsNullOrEmpty(c.EndpointId)).Select(c => c.ComputerName).ToList();
+        }
+
+        /// <summary>
+        /// A computer already on a temporary policy keeps the policy it was to go back to, so a
+        /// second temporary choice still ends on the original one. Otherwise it goes back to the
+        /// policy the grid shows for it, or to the site default when the site has no policy of
+        /// that name.
+        /// </summary>
+        private static void SetPolicyToRevertTo(PluginBelnetia3ComputerPolicy computerPolicy, DashboardComputersComputer computer, IList<BelnetiaPolicy> sitePolicies, IDatabaseAccess db)
+        {
+            var existing = db.ParameterizedQuery(new ParameterizedQuery
+            {
+                Query = "SELECT `IsPolicyAssignmentTemporary`, `PreviouslyAssignedPolicyId`, `PreviouslyAssignedPolicyName` FROM `plugin_belnetia3_computer_policies` WHERE `ComputerId`=@ComputerId;",
+                Parameters = new List<IQueryParameter> { new QueryParameter("@ComputerId", computer.ComputerId.ToString()) }
+            }).Tables[0];
+
+            if (existing.Rows.Count > 0 && HelperMethods.StringToBoolean(existing.Rows[0]["IsPolicyAssignmentTemporary"].ToString()))
+            {
+                computerPolicy.PreviouslyAssignedPolicyId = existing.Rows[0]["PreviouslyAssignedPolicyId"].ToString();
+                computerPolicy.PreviouslyAssignedPolicyName = existing.Rows[0]["PreviouslyAssignedPolicyName"].ToString();
+                return;
+            }
+
+            var previousPolicy = sitePolicies.FirstOrDefault(p => p.PolicyName == computer.PolicyName) ?? sitePolicies.FirstOrDefault(p => p.DefaultSetting);
+            computerPolicy.PreviouslyAssignedPolicyId = previousPolicy?.PolicyId ?? "";
+            computerPolicy.PreviouslyAssignedPolicyName = previousPolicy?.PolicyName ?? "";
         }
 
         /// <summary>

@@ -12,10 +12,11 @@ using ZalmeVo.Annotations;
 using Attribute = System.Attribute;
 using System.ComponentModel.DataAnnotations;
 using System.ComponentModel.DataAnnotations.Schema;
-using Interfaces = LabTech.Interfaces;
 
 namespace ZalmeVo.Core.Database
 {
+    using Interfaces = global::LabTech.Interfaces;
+
     public class DatabaseEditor
     {
         public readonly string Table;
@@ -140,7 +141,9 @@ namespace ZalmeVo.Core.Database
 
         private bool InAssembly(Type type)
         {
-            return Assembly.GetExecutingAssembly().DefinedTypes.Contains(type.GetTypeInfo());
+            // Compared by the type's own assembly: listing every type of the plug-in would load its
+            // WPF classes too, which a server without WPF cannot.
+            return type.Assembly == Assembly.GetExecutingAssembly();
         }
 
         public void Insert<T>(T obj, bool onDuplicateUpdate)
@@ -639,7 +642,7 @@ namespace ZalmeVo.Core.Database
                         propertyInfo.SetValue(obj, Convert.ToInt64(value));
                     else if (propertyInfo.PropertyType == typeof(int?) || propertyInfo.PropertyType == typeof(long?))
                     {
-                        if (value != DBNull.Value)
+                        if ((object)value != DBNull.Value)
                         {
                             if (value is string)
                             {

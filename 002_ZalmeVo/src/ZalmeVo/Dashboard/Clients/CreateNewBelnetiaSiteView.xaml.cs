@@ -8,7 +8,7 @@ using ZalmeVo.Annotations;
 using ZalmeVo.Api;
 using ZalmeVo.Api.Models;
 using ZalmeVo.Core;
-using ZalmeVo.LabTech;
+using ControlCenter = ZalmeVo.LabTech.ControlCenter;
 using ZalmeVo.Properties;
 
 namespace ZalmeVo.Dashboard.Clients
@@ -385,7 +385,7 @@ namespace ZalmeVo.Dashboard.Clients
 			_mostRecentNewlyCreatedSiteId = _apiCaller.CreateBelnetiaGsmSite(siteToCreate);
 			if (!string.IsNullOrEmpty(_mostRecentNewlyCreatedSiteId))
 			{
-				MessageBox.Show("Site created successfully.  Please wait while new site is loaded.", Resources.PluginNameWithoutUnity, MessageBoxButton.OK);
+				MessageBox.Show("Site created successfully.  Please wait while new site is loaded.", Properties.Resources.PluginNameWithoutUnity, MessageBoxButton.OK);
 				// The new site's id is passed as the sender so the host can load that site.
 				CloseModalEventHandler?.Invoke(_mostRecentNewlyCreatedSiteId, new RoutedEventArgs());
 			}

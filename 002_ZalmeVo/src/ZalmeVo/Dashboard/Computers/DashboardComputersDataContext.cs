@@ -18,12 +18,10 @@ using ZalmeVo.Core.Database;
 using ZalmeVo.Core.Interfaces;
 using ZalmeVo.Core.Loader;
 using ZalmeVo.Core.Modal;
-using ZalmeVo.Core.Models;
 using ZalmeVo.Dashboard.Computers.Interfaces;
-using ZalmeVo.LabTech;
+using ControlCenter = ZalmeVo.LabTech.ControlCenter;
 using ZalmeVo.Properties;
 using ZalmeVo.Service;
-using ZalmeVo.Tabs.Clients.Navigation;
 using ZalmeVo.Tabs.Computer.Navigation;
 using Window = System.Windows.Window;
 
@@ -157,7 +155,7 @@ namespace ZalmeVo.Dashboard.Computers
         {
             try
             {
-                string refreshString = _databaseContext.Table("plugin_belnetia3_settings", typeof(string)).SelectString("LastCacheDataExecutionUTC", 1, "id");
+                string refreshString = _databaseContext.Table("plugin_belnetia3_settings", typeof(string)).SelectString("LastCacheDataExecutionUTC", 1, "id")?.ToString();
 
                 if (string.IsNullOrEmpty(refreshString))
                 {
@@ -600,7 +598,7 @@ namespace ZalmeVo.Dashboard.Computers
                                 AuditAction = action.ActionId,
                                 UserID = Convert.ToInt32(ControlCenter.ControlCenterInstance.UserId),
                                 Message = "Deactivated the following computers: " + string.Join(" , ", endpointsToRemove)
-                            });
+                            }, false);
 
                         SelectedComputers.All(
                             c => BelnetiaAction.PollManagementConsole(ControlCenter.ControlCenterInstance.DatabaseAccess as IControlCenter5, c));

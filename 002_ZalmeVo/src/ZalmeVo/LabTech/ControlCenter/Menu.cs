@@ -13,7 +13,6 @@ using ZalmeVo.LabTech.ControlCenter;
 using ZalmeVo.Properties;
 using MessageBox = System.Windows.MessageBox;
 using System.ComponentModel;
-using Shared.Core.Settings;
 
 namespace ZalmeVo.LabTech.ControlCenter
 {

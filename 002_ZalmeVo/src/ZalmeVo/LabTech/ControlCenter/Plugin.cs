@@ -23,7 +23,7 @@ namespace ZalmeVo.LabTech.ControlCenter
         public static bool UseMockData { get; set; }
         public static Api.ApiModel ApiModel { get; set; }
         public static bool IsInitialized { get; set; }
-        public static Tabs.Computer.Navigation.ComputerTabNavigationUserControl ComputersTabNavigationUserControl { get; set; }
+        public static ZalmeVo.Tabs.Computer.Navigation.ComputerTabNavigationUserControl ComputersTabNavigationUserControl { get; set; }
         public static string UserId { get; set; }
         private static string _userSecClientsList;
         /// <summary>

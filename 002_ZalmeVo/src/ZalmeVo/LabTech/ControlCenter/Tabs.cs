@@ -8,13 +8,15 @@ using ZalmeVo.Core;
 using ZalmeVo.Dashboard;
 using ZalmeVo.Properties;
 using ZalmeVo.Tabs.Computer.Navigation;
+using ZalmeVo.Tabs.Location;
 using MessageBox = System.Windows.MessageBox;
 
 namespace ZalmeVo.LabTech.ControlCenter
 {
     /// <summary>
-    /// Adds the protection tab to the computer view only; every other Init hook returns null and
-    /// every Close hook does nothing.
+    /// Adds the plug-in's tab to the computer view (its threat history) and to the location view
+    /// (its auto-deploy exclusion); every other Init hook returns null and every Close hook does
+    /// nothing.
     /// </summary>
     public class Tabs : ITabs
     {
@@ -93,7 +95,30 @@ namespace ZalmeVo.LabTech.ControlCenter
         /// <returns>The created tab or NULL if no tab was created.</returns>
         public TabPage LocationInit( int locationId )
         {
-            return null;
+            // Zero or negative IDs get no tab; the control is hosted as in ComputerInit.
+            if(locationId <= 0)
+            {
+                return null;
+            }
+
+            var tabPage = new TabPage(Resources.PluginName);
+
+            UserControl locationHostUserControl = new UserControl();
+            System.Windows.Application.Current.Dispatcher.Invoke(() =>
+            {
+                var locationTabUserControl = new LocationTabLocationsUserControl(locationId);
+                ElementHost host1 = new ElementHost();
+                host1.Child = locationTabUserControl;
+                host1.BringToFront();
+                host1.Dock = DockStyle.Fill;
+
+                locationHostUserControl.Controls.Add(host1);
+                locationHostUserControl.Dock = DockStyle.Fill;
+
+                tabPage.ParentChanged += OnTabLoad;
+                tabPage.Controls.Add(locationHostUserControl);
+            });
+            return tabPage;
         }
 
         /// <summary>

@@ -2,7 +2,6 @@ using System.ComponentModel.DataAnnotations;
 using LabTech.Interfaces;
 using Newtonsoft.Json;
 using ZalmeVo.Core.Database;
-using ZalmeVo.Tabs.Reports;
 
 namespace ZalmeVo.LabTech.Monitors
 {

@@ -1,6 +1,5 @@
 using System.ComponentModel.DataAnnotations;
 using System.Xml.Serialization;
-using ZalmeVo.Api.Model;
 using ZalmeVo.Core.Database;
 
 namespace ZalmeVo.LabTech.Monitors

@@ -3,7 +3,7 @@ using System.Runtime.CompilerServices;
 using System.Windows.Input;
 using ZalmeVo.Annotations;
 using ZalmeVo.Core.Interfaces;
-using ZalmeVo.LabTech;
+using ControlCenter = ZalmeVo.LabTech.ControlCenter;
 using ZalmeVo.Tabs.Location.Interfaces;
 
 

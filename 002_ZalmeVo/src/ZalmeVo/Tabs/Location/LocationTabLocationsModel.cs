@@ -5,7 +5,7 @@ using System.Runtime.CompilerServices;
 using ZalmeVo.Annotations;
 using ZalmeVo.Core;
 using ZalmeVo.Core.Interfaces;
-using ZalmeVo.LabTech;
+using ControlCenter = ZalmeVo.LabTech.ControlCenter;
 using ZalmeVo.Tabs.Location.Interfaces;
 
 

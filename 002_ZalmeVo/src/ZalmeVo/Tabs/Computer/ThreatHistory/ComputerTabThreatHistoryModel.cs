@@ -9,7 +9,7 @@ using System.Threading;
 using ZalmeVo.Annotations;
 using ZalmeVo.Core.Interfaces;
 using ZalmeVo.Dashboard.Computers.Interfaces;
-using ZalmeVo.LabTech;
+using ControlCenter = ZalmeVo.LabTech.ControlCenter;
 using ZalmeVo.Tabs.Computer.ThreatHistory.Interfaces;
 
 namespace ZalmeVo.Tabs.Computer.ThreatHistory
