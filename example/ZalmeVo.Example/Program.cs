@@ -1,10 +1,10 @@
 using System;
+using System.Collections.Specialized;
 using System.Configuration;
-using System.Resources;
 using System.Runtime.CompilerServices;
 using System.Threading;
+using LabTech.Interfaces;
 using ZalmeVo.Api;
-using ZalmeVo.Core.Database;
 using ZalmeVo.LabTech.ControlCenter;
 using ZalmeVo.LabTech.Server;
 
@@ -29,24 +29,22 @@ namespace ZalmeVo.Example
             permissions.Initialize(host);
             Console.WriteLine($"Permissions: {permissions.GetPermissionSet(1, true, "").Count} tables and views");
 
-            // A settings page stores the credentials in the plug-in's own table, which the
-            // plug-in's schema makes; it is made first so that the page's calls can be made before
-            // the server start.
-            var schema = new ResourceManager("ZalmeVo.Properties.Resources", typeof(Plugin).Assembly).GetString("DatabaseSchema");
-            new DatabaseCreator(schema, host).CreateDatabase();
-            var apiModel = new ApiModel(host)
-            {
-                ClientId = settings["ApiClientId"],
-                ClientSecret = settings["ApiClientSecret"],
-                Username = settings["ApiUsername"],
-                Password = settings["ApiPassword"],
-                ParentGsmKeyCode = settings["ApiParentGsmKeyCode"]
-            };
-            Console.WriteLine($"Credentials, as a settings page makes them: granted {new ApiCaller(apiModel).GrantCredentialAccess()}");
-
+            // The plug-in's tables, where a settings page stores the credentials, are made by the
+            // server start; on a database that has them already, the credentials are in place
+            // before the start, as on a host whose plug-in is set up.
             var sync2 = new Sync2();
+            var installed = TablesExist(host);
+            if (installed)
+            {
+                MakeCredentials(host, settings);
+            }
+
             sync2.Initialize(host);
             Console.WriteLine("Sync2 initialized: tables, scripts, searches, groups, monitors, sites cached, timers running");
+            if (!installed)
+            {
+                MakeCredentials(host, settings);
+            }
 
             var sync = new Sync();
             sync.Initialize(host);
@@ -80,13 +78,34 @@ namespace ZalmeVo.Example
             return 0;
         }
 
+        private static bool TablesExist(MockControlCenter6 host)
+        {
+            return host.ParameterizedScalarQuery(new ParameterizedQuery { Query = "SHOW TABLES LIKE 'plugin\\_belnetia3\\_api'" }) != "";
+        }
+
+        /// <summary>
+        /// The calls a settings page makes with the account the user enters.
+        /// </summary>
+        private static void MakeCredentials(MockControlCenter6 host, NameValueCollection settings)
+        {
+            var apiModel = new ApiModel(host)
+            {
+                ClientId = settings["ApiClientId"],
+                ClientSecret = settings["ApiClientSecret"],
+                Username = settings["ApiUsername"],
+                Password = settings["ApiPassword"],
+                ParentGsmKeyCode = settings["ApiParentGsmKeyCode"]
+            };
+            Console.WriteLine($"Credentials, as a settings page makes them: granted {new ApiCaller(apiModel).GrantCredentialAccess()}");
+        }
+
         [MethodImpl(MethodImplOptions.NoInlining)]
         private static void StartConsole(MockControlCenter6 host)
         {
             var menu = new Menu();
             menu.Initialize(host);
             Console.WriteLine($"Menu: {menu.CreateMainToolStrip().Length} toolbar button");
-            new Tabs().Initialize(host);
+            new LabTech.ControlCenter.Tabs().Initialize(host);
             Console.WriteLine("Tabs initialized");
         }
     }

@@ -1,8 +1,11 @@
 using System;
 using System.Data;
 using System.IO;
+using System.Resources;
 using MySql.Data.MySqlClient;
 using Xunit;
+using ZalmeVo.Api;
+using ZalmeVo.Core.Database;
 using ZalmeVo.LabTech.ControlCenter;
 
 [assembly: CollectionBehavior(DisableTestParallelization = true)]
@@ -31,6 +34,35 @@ namespace ZalmeVo.Tests
 
             Load("labtech.sql");
             return new MockControlCenter6(Server, User, Password, "labtech");
+        }
+
+        /// <summary>
+        /// A fresh database with the plug-in's own tables made from its schema, as its start-up
+        /// makes them.
+        /// </summary>
+        public static MockControlCenter6 NewPluginDatabase()
+        {
+            var host = NewDatabase();
+            var schema = new ResourceManager("ZalmeVo.Properties.Resources", typeof(Plugin).Assembly).GetString("DatabaseSchema");
+            new DatabaseCreator(schema, host).CreateDatabase();
+            return host;
+        }
+
+        /// <summary>
+        /// The API account of the stand-in's seed, granted as a settings page grants it.
+        /// </summary>
+        public static ApiModel GrantedApiModel(MockControlCenter6 host)
+        {
+            var model = new ApiModel(host)
+            {
+                ClientId = ApiStandIn.ClientId,
+                ClientSecret = ApiStandIn.ClientSecret,
+                Username = ApiStandIn.Username,
+                Password = ApiStandIn.Password,
+                ParentGsmKeyCode = ApiStandIn.GsmKeyCode
+            };
+            Assert.True(new ApiCaller(model).GrantCredentialAccess());
+            return model;
         }
 
         /// <summary>
