@@ -1,6 +1,6 @@
 -- Sample rows for the stand-in host database (load after labtech.sql, before or after the plug-in's
 -- start-up). Clients, locations and computers match the Belnetia API stand-in's seed
--- (.coord/api_seed.md / stubs/BelnetiaApi/seed.json): computer names are the endpoints' host names.
+-- (stubs/BelnetiaApi/seed.json): computer names are the endpoints' host names.
 -- Services carry WRSVC for computers with the agent installed (Running, or Stopped on computer 3).
 -- Computer 10 has no WRSVC service, so once plugin rows are loaded it reads as uninstalled.
 

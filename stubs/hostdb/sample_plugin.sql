@@ -1,6 +1,6 @@
 -- Sample rows for the plug-in's own tables. These tables are created by the plug-in at start-up
 -- (Sync2.Initialize, DatabaseCreator), so load this file only after start-up has run once.
--- plugin_belnetia3_clients ties host clients to the API stand-in's sites (.coord/api_seed.md);
+-- plugin_belnetia3_clients ties host clients to the API stand-in's sites (stubs/BelnetiaApi/seed.json);
 -- nothing in the code fills BelnetiaSiteId, a settings page would. Litware (client 4) has no site.
 -- plugin_belnetia3_computers.MachineId is what the agent-side plug-in writes on each computer.
 -- Computer 10's MachineId is unknown to the API and the computer has no WRSVC service, so

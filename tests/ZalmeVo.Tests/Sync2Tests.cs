@@ -93,6 +93,29 @@ namespace ZalmeVo.Tests
         }
 
         [Fact]
+        public void StartUpMendsWhatAnOlderVersionLeft()
+        {
+            var host = TestHost.NewDatabase();
+            TestHost.Execute(
+                "INSERT INTO agents (Name) VALUES ('Belnetia 3 - Not Installed'), ('Belnetia 3 - Active Infection'), ('Belnetia 3 - Stale Agents');" +
+                "INSERT INTO searchfolders (Name) VALUES ('Elsewhere');" +
+                "INSERT INTO sensorchecks (Name, FolderID) VALUES ('Anti Virus - Belnetia SecureAnywhere', LAST_INSERT_ID());" +
+                "INSERT INTO mastergroups (Name, AutoJoinScript) VALUES ('AntiVirus Management', 77), ('Belnetia SecureAnywhere', 0);" +
+                "INSERT INTO groupagents (GroupID, Name, AlertAction) SELECT 999, 'Belnetia Process Not Running', AlertActionID FROM alerttemplate WHERE Name = '~Autofix Action Restart Service';");
+
+            var sync2 = new Sync2();
+            sync2.Initialize(host);
+            sync2.Decommision();
+
+            Assert.Equal("0", TestHost.Scalar("SELECT COUNT(*) FROM agents WHERE Name LIKE 'Belnetia 3 - %'"));
+            Assert.Equal("Antivirus Software", TestHost.Scalar("SELECT f.Name FROM sensorchecks c JOIN searchfolders f ON f.FolderID = c.FolderID"));
+            Assert.Equal("0", TestHost.Scalar("SELECT AutoJoinScript FROM mastergroups WHERE Name = 'AntiVirus Management'"));
+            Assert.Equal("AntiVirus Management", TestHost.Scalar("SELECT p.Name FROM mastergroups g JOIN mastergroups p ON p.GroupID = g.ParentID WHERE g.Name = 'Belnetia SecureAnywhere'"));
+            Assert.Equal("Belnetia SecureAnywhere|Default - Create Automate Ticket", TestHost.Scalar(
+                "SELECT CONCAT(g.Name, '|', t.Name) FROM groupagents a JOIN mastergroups g ON g.GroupID = a.GroupID JOIN alerttemplate t ON t.AlertActionID = a.AlertAction"));
+        }
+
+        [Fact]
         public void MainTimerRunsAnActionFlaggedNowAndSkipsOneNotDue()
         {
             var host = TestHost.NewDatabase();
