@@ -7,8 +7,8 @@ namespace ZalmeVo.Core.Modal
     /// <summary>
     /// Shows a child control in a borderless window centred over the parent's window, and keeps
     /// the parent disabled while it is shown. Show returns at once, so callers attach their
-    /// handlers after it. With no parent, or a parent not yet in a window, the child is centred
-    /// on the screen and nothing is disabled.
+    /// handlers after it. With no parent, or a parent not in an open window, the child is centred
+    /// on the screen.
     /// </summary>
     public class Modal
     {
@@ -32,6 +32,11 @@ namespace ZalmeVo.Core.Modal
             if (_window == null)
             {
                 var owner = _parent == null ? null : Window.GetWindow(_parent);
+                // A parent whose window has been closed cannot own the modal.
+                if (owner != null && PresentationSource.FromVisual(owner) == null)
+                {
+                    owner = null;
+                }
                 _window = new Window
                 {
                     Content = _child,
