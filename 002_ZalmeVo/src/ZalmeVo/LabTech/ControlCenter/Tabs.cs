@@ -95,30 +95,13 @@ namespace ZalmeVo.LabTech.ControlCenter
         /// <returns>The created tab or NULL if no tab was created.</returns>
         public TabPage LocationInit( int locationId )
         {
-            // Zero or negative IDs get no tab; the control is hosted as in ComputerInit.
+            // Zero or negative IDs get no tab.
             if(locationId <= 0)
             {
                 return null;
             }
 
-            var tabPage = new TabPage(Resources.PluginName);
-
-            UserControl locationHostUserControl = new UserControl();
-            System.Windows.Application.Current.Dispatcher.Invoke(() =>
-            {
-                var locationTabUserControl = new LocationTabLocationsUserControl(locationId);
-                ElementHost host1 = new ElementHost();
-                host1.Child = locationTabUserControl;
-                host1.BringToFront();
-                host1.Dock = DockStyle.Fill;
-
-                locationHostUserControl.Controls.Add(host1);
-                locationHostUserControl.Dock = DockStyle.Fill;
-
-                tabPage.ParentChanged += OnTabLoad;
-                tabPage.Controls.Add(locationHostUserControl);
-            });
-            return tabPage;
+            return CreateTab(() => new LocationTabLocationsUserControl(locationId));
         }
 
         /// <summary>
@@ -142,6 +125,14 @@ namespace ZalmeVo.LabTech.ControlCenter
                 return null;
             }
 
+            return CreateTab(() => new ComputerTabNavigationUserControl(computerId));
+        }
+
+        /// <summary>
+        /// A tab that hosts the WPF control made by createControl.
+        /// </summary>
+        private TabPage CreateTab(Func<System.Windows.UIElement> createControl)
+        {
             var tabPage = new TabPage(Resources.PluginName);
             
             UserControl helloUserControl = new UserControl();
@@ -150,7 +141,7 @@ namespace ZalmeVo.LabTech.ControlCenter
             // Application.Current must be non-null here.
             System.Windows.Application.Current.Dispatcher.Invoke(() =>
             {          
-                var utilityTabUserControl = new ComputerTabNavigationUserControl(computerId);
+                var utilityTabUserControl = createControl();
                 ElementHost host1 = new ElementHost();
                 host1.Child = utilityTabUserControl;
                 host1.BringToFront();
