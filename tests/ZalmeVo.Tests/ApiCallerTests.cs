@@ -13,6 +13,7 @@ namespace ZalmeVo.Tests
         public void GrantCredentialAccessStoresTheTokensAndARefusedGrantStoresNothing()
         {
             var host = TestHost.NewPluginDatabase();
+            ApiModel granted;
             using (new ApiStandIn())
             {
                 var refused = new ApiModel(host)
@@ -24,7 +25,7 @@ namespace ZalmeVo.Tests
                 Assert.False(refused.HasConnection);
                 Assert.Equal("0", TestHost.Scalar("SELECT COUNT(*) FROM plugin_belnetia3_api"));
 
-                var granted = TestHost.GrantedApiModel(host);
+                granted = TestHost.GrantedApiModel(host);
 
                 var stored = new ApiModel(host);
                 stored.Load(false);
@@ -33,7 +34,12 @@ namespace ZalmeVo.Tests
                 Assert.Equal(granted.ApiAccessTokenResponse.AccessToken, stored.ApiAccessTokenResponse.AccessToken);
                 Assert.Equal(granted.ApiAccessTokenResponse.RefreshToken, stored.ApiAccessTokenResponse.RefreshToken);
                 Assert.DoesNotContain(ApiStandIn.Password, TestHost.Scalar("SELECT CONCAT(ClientSecret, Password) FROM plugin_belnetia3_api"));
+                Assert.True(new ApiCaller(granted).TestConnection());
             }
+
+            // With no server answering, the ping fails.
+            Assert.False(new ApiCaller(granted).TestConnection());
+            Assert.False(granted.HasConnection);
         }
 
         [Fact]

@@ -93,6 +93,33 @@ namespace ZalmeVo.Tests
         }
 
         [Fact]
+        public void AnOldCopyThatFailsIsNotMarkedCompleteAndRunsAgain()
+        {
+            var host = TestHost.NewDatabase();
+            TestHost.Execute(
+                "CREATE TABLE plugin_belnetia_globalsettings (needsattentionenabled INT);" +
+                "CREATE TABLE plugin_belnetia_clientsettings (ClientID INT, Keycode VARCHAR(64), autoDeploy INT, BelnetiaGroup VARCHAR(64));" +
+                "INSERT INTO plugin_belnetia_clientsettings VALUES (1, 'KEY-ONE', 0, '');" +
+                "CREATE TABLE plugin_belnetia_computerdata (ComputerID INT, lastUpdate DATETIME);" +
+                "INSERT INTO plugin_belnetia_computerdata VALUES (1, NULL);" +
+                "CREATE TABLE plugin_belnetia_computersettings (ComputerID INT, WRInstall INT, WRScan INT);" +
+                "CREATE TABLE plugin_belnetia_locationsettings (LocationID INT, autoDeploy INT);");
+
+            var sync2 = new Sync2();
+            sync2.Initialize(host);
+            sync2.Decommision();
+            Assert.Equal("KEY-ONE", TestHost.Scalar("SELECT BelnetiaSiteKeycode FROM plugin_belnetia3_clients WHERE ClientId = 1"));
+            Assert.Equal("0", TestHost.Scalar("SELECT MigrationComplete FROM plugin_belnetia3_settings"));
+
+            TestHost.Execute("UPDATE plugin_belnetia_computerdata SET lastUpdate = '2020-05-06 07:08:09';");
+            var again = new Sync2();
+            again.Initialize(host);
+            again.Decommision();
+            Assert.Equal("1", TestHost.Scalar("SELECT MigrationComplete FROM plugin_belnetia3_settings"));
+            Assert.Equal("1", TestHost.Scalar("SELECT COUNT(*) FROM plugin_belnetia3_computers WHERE SystemStateUpdated IS NOT NULL"));
+        }
+
+        [Fact]
         public void StartUpMendsWhatAnOlderVersionLeft()
         {
             var host = TestHost.NewDatabase();

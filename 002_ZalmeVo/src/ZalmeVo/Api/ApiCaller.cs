@@ -132,8 +132,8 @@ namespace ZalmeVo.Api
         }
 
         /// <summary>
-        /// A ping only counts as failed on 401. Any other status, even a server error, sets
-        /// HasConnection to true.
+        /// A ping only counts as failed on 401 or when no server answered. Any other status, even a
+        /// server error, sets HasConnection to true.
         /// </summary>
         public bool TestConnection()
         {
@@ -154,7 +154,7 @@ namespace ZalmeVo.Api
                     
                     var response = client.Execute(request);
                     
-                    if (response.StatusCode != HttpStatusCode.Unauthorized)
+                    if (response.StatusCode != HttpStatusCode.Unauthorized && response.StatusCode != 0)
                     {
                         _model.HasConnection = true;
                         return true;

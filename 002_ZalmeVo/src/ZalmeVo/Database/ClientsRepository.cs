@@ -52,8 +52,8 @@ namespace ZalmeVo.Database
             catch ( Exception ex )
             {
                 FrameworkLogger.Instance.Error( ex );
+                throw;
             }
-            return null;
         }
 
         public IList<string> GetSiteIds()

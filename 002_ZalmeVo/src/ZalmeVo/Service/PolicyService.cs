@@ -66,51 +66,57 @@ namespace ZalmeVo.Service
                         // check if there are servers in the group
                         if (serverEndpoints.Any())
                         {
-                            // This instance is overwritten on the next line; the lookup can return
-                            // null, and then PolicyId below throws.
+                            // This instance is overwritten on the next line; the lookup gives null
+                            // when it fails, and these servers are then left as they are while the
+                            // other computers and sites go on.
                             var serverPolicy = new BelnetiaPolicy();
                             // The policy is resolved from the first server's client only, so every
                             // server in the site is assumed to share that client's settings.
                             serverPolicy = GetServerPolicyForClient(serverEndpoints.First());
 
-                            // The remote call comes before the local update, so if it throws the
-                            // local table keeps its old policy name.
-                            apiCaller.SetComputerPolicy(siteId, serverPolicy.PolicyId, serverEndpoints.Select(c => c.EndpointId).ToList());
-
-                            //Update local Database
-                            var db = ControlCenter.ControlCenterInstance.DatabaseAccess;
-                            // ComputerLevelPolicySetting=0 marks these computers as following the
-                            // default rather than a per-computer policy. The policy name is
-                            // escaped and spliced into the SQL text, not bound as a parameter.
-                            var q = new ParameterizedQuery()
+                            if (serverPolicy != null)
                             {
-                                Query = "UPDATE `plugin_belnetia3_Computers`  SET `ComputerLevelPolicySetting`=0, PolicyName='" + EscapeSqlString(serverPolicy.PolicyName) + "' WHERE `ComputerId` IN (" + String.Join(",", serverEndpoints.Select(c => c.ComputerId).ToList()) + ");"
-                            };
+                                // The remote call comes before the local update, so if it throws the
+                                // local table keeps its old policy name.
+                                apiCaller.SetComputerPolicy(siteId, serverPolicy.PolicyId, serverEndpoints.Select(c => c.EndpointId).ToList());
 
-                            db.ParameterizedNonQuery(q);
+                                //Update local Database
+                                var db = ControlCenter.ControlCenterInstance.DatabaseAccess;
+                                // ComputerLevelPolicySetting=0 marks these computers as following the
+                                // default rather than a per-computer policy. The policy name is
+                                // escaped and spliced into the SQL text, not bound as a parameter.
+                                var q = new ParameterizedQuery()
+                                {
+                                    Query = "UPDATE `plugin_belnetia3_Computers`  SET `ComputerLevelPolicySetting`=0, PolicyName='" + EscapeSqlString(serverPolicy.PolicyName) + "' WHERE `ComputerId` IN (" + String.Join(",", serverEndpoints.Select(c => c.ComputerId).ToList()) + ");"
+                                };
 
+                                db.ParameterizedNonQuery(q);
+                            }
                         }
 
                         //check if there are workstations in the group
                         if (workstationEndpoints.Any())
                         {
-                            // This instance is overwritten on the next line; a null lookup result
-                            // makes PolicyId below throw.
+                            // This instance is overwritten on the next line; a failed lookup gives
+                            // null, and these workstations are then left as they are.
                             var workstationPolicy = new BelnetiaPolicy();
                             // As with servers, only the first workstation's client decides the
                             // policy for every workstation in the site.
                             workstationPolicy = GetWorkstationPolicyForClient(workstationEndpoints.First());
 
-                            apiCaller.SetComputerPolicy(siteId, workstationPolicy.PolicyId, workstationEndpoints.Select(c => c.EndpointId).ToList());
-
-                            //Update local database 
-                            var db = ControlCenter.ControlCenterInstance.DatabaseAccess;
-                            var q = new ParameterizedQuery()
+                            if (workstationPolicy != null)
                             {
-                                Query = "UPDATE `plugin_belnetia3_Computers`  SET `ComputerLevelPolicySetting`=0, PolicyName='" + EscapeSqlString(workstationPolicy.PolicyName) + "' WHERE `ComputerId` IN (" + String.Join(",", workstationEndpoints.Select(c => c.ComputerId).ToList()) + ");"
-                            };
+                                apiCaller.SetComputerPolicy(siteId, workstationPolicy.PolicyId, workstationEndpoints.Select(c => c.EndpointId).ToList());
 
-                            db.ParameterizedNonQuery(q);
+                                //Update local database 
+                                var db = ControlCenter.ControlCenterInstance.DatabaseAccess;
+                                var q = new ParameterizedQuery()
+                                {
+                                    Query = "UPDATE `plugin_belnetia3_Computers`  SET `ComputerLevelPolicySetting`=0, PolicyName='" + EscapeSqlString(workstationPolicy.PolicyName) + "' WHERE `ComputerId` IN (" + String.Join(",", workstationEndpoints.Select(c => c.ComputerId).ToList()) + ");"
+                                };
+
+                                db.ParameterizedNonQuery(q);
+                            }
                         }
 
 
@@ -138,8 +144,7 @@ namespace ZalmeVo.Service
         /// <returns></returns>
         private static BelnetiaPolicy GetWorkstationPolicyForClient(DashboardComputersComputer client)
         {
-            // Any failure (no client row, no matching policy, API error) is swallowed and gives
-            // null.
+            // Any failure (no client row, no matching policy, API error) is logged and gives null.
             try
             {
                 // Order of precedence: the site default when ClientLevelPolicySetting is 1, then
@@ -161,7 +166,10 @@ namespace ZalmeVo.Service
 
                 return policy;
             }
-            catch { }
+            catch (Exception ex)
+            {
+                FrameworkLogger.Instance.Error(ex, "Error getting workstation policy for client " + client.ClientId);
+            }
 
             return null;
         }
@@ -192,7 +200,10 @@ namespace ZalmeVo.Service
                 return policy;
 
             }
-            catch { }
+            catch (Exception ex)
+            {
+                FrameworkLogger.Instance.Error(ex, "Error getting server policy for client " + client.ClientId);
+            }
 
             return null;
         }

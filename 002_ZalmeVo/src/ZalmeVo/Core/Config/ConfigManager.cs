@@ -79,9 +79,8 @@ namespace ZalmeVo.Core.Config
         {
             try
             {
-                // Adding a name twice keeps both paths, and the indexer then returns them joined
-                // by a comma.
-                _settingsFiles.Add(name, filepath);
+                // Registering a name again replaces its path.
+                _settingsFiles[name] = filepath;
             }
             catch (ConfigurationErrorsException ex)
             {
@@ -106,8 +105,9 @@ namespace ZalmeVo.Core.Config
         {
             try
             {
-                // The file is reopened on every call, so edits made elsewhere are seen here.
-                return ConfigurationManager.OpenMappedMachineConfiguration(new ConfigurationFileMap {MachineConfigFilename = _settingsFiles[name]}).AppSettings.Settings[key].Value;
+                // The file is reopened on every call, so edits made elsewhere are seen here. A key
+                // the file lacks gives null.
+                return ConfigurationManager.OpenMappedMachineConfiguration(new ConfigurationFileMap {MachineConfigFilename = _settingsFiles[name]}).AppSettings.Settings[key]?.Value;
             }
             catch (ConfigurationErrorsException ex)
             {

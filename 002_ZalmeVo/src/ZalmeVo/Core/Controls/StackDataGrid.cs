@@ -19,7 +19,7 @@ namespace ZalmeVo.Core.Controls
         /// <summary>
         /// The file name is "&lt;parent Name&gt;_&lt;grid Name&gt;_SortDescription.xml", read by
         /// reflection from the parent. It falls back to "&lt;grid Name&gt;_SortDescription.xml", so
-        /// grids with the same name and unnamed parents share one file.
+        /// grids with the same name and unnamed or no parents share one file.
         /// </summary>
         private string SortDescriptionPath
         {
@@ -27,7 +27,7 @@ namespace ZalmeVo.Core.Controls
             {
                 var filename = string.Empty;
 
-                var parentProp = this.Parent.GetType().GetProperty("Name");
+                var parentProp = this.Parent?.GetType().GetProperty("Name");
                 if (parentProp != null && parentProp.GetValue(this.Parent, null) != null && parentProp.GetValue(this.Parent, null).ToString() != string.Empty)
                 {
                     filename = parentProp.GetValue(this.Parent, null) + "_" +this.Name + "_SortDescription.xml";

@@ -80,13 +80,13 @@ namespace ZalmeVo.Core.Database
                 var columnList = string.Join(", ",
                     index.Descendants("Column").ToList().Select(x => x.Attribute("name")?.Value));
 
-                // The index is looked up under both the bare and the prefixed table name, and an
-                // index found under either name is dropped.
-                if (IndexExists(tableName ?? "", indexName ?? "") ||IndexExists(_prefix + tableName, indexName ?? "")) //drop index
+                // The index is looked up under the prefixed name it is created with, on the bare
+                // and the prefixed table name, and an index found under either is dropped.
+                if (IndexExists(tableName ?? "", _prefix + indexName) ||IndexExists(_prefix + tableName, _prefix + indexName)) //drop index
                 {
                     string dropIdxSql = isOnLabTechTable == "true"
-                        ? "DROP INDEX " + indexName + " ON " + tableName + " ;"
-                        : "DROP INDEX  " + indexName + " ON " + _prefix + tableName + " ;";
+                        ? "DROP INDEX " + _prefix + indexName + " ON " + tableName + " ;"
+                        : "DROP INDEX  " + _prefix + indexName + " ON " + _prefix + tableName + " ;";
                     try
                     {
                         _dbAccess.ParameterizedNonQuery(new ParameterizedQuery
@@ -105,8 +105,8 @@ namespace ZalmeVo.Core.Database
                 //Create index 
                 if (isOnLabTechTable == "true")
                 {
-                    // On a host table the existence check looks for the prefixed index name, while
-                    // the drop above looks for the bare name.
+                    // On a host table the existence check looks for the prefixed index name, as the
+                    // drop above does.
                     if (!IndexExists(tableName ?? "", _prefix + indexName))
                     {
                         sql =isOnLabTechTable == "true"
@@ -203,7 +203,8 @@ namespace ZalmeVo.Core.Database
             else
                 triggerName = _prefix + "t_" + trigger.Attribute("name")?.Value;
 
-            if (trigger.Attribute("addToTrigger") != null)
+            // addToTrigger="false" makes an ordinary trigger, dropped and created below.
+            if (string.Equals(trigger.Attribute("addToTrigger")?.Value.Trim(), "true", StringComparison.OrdinalIgnoreCase))
             {
                 if (bool.TryParse(trigger.Attribute("addToTrigger")?.Value, out bool addToExisting))
                 {
@@ -235,12 +236,10 @@ namespace ZalmeVo.Core.Database
                                         var newTriggerScript = "";
                                         if (drow["Statement"].ToString().Contains(_kTriggerUpdateSignifier))
                                         {
-                                            // Every "BEGIN" and "END" in the stored body is
-                                            // stripped, including any inside the host's own
-                                            // statements, and the pair is added back around the
-                                            // whole body further down.
-                                            newTriggerScript = drow["Statement"].ToString().Replace("BEGIN", "")
-                                                .Replace("END", "");
+                                            // Only the body's outer "BEGIN" and "END" are taken
+                                            // off; the pair is added back around the whole body
+                                            // further down.
+                                            newTriggerScript = RemoveOuterBeginEnd(drow["Statement"].ToString());
                                             var index1 = newTriggerScript.IndexOf(_kTriggerUpdateSignifier);
                                             var index2 = newTriggerScript.LastIndexOf(_kTriggerUpdateSignifier);
                                             // Cuts from one character before the first marker
@@ -254,8 +253,7 @@ namespace ZalmeVo.Core.Database
                                         }
                                         else
                                         {
-                                            newTriggerScript = drow["Statement"].ToString().Replace("BEGIN", "")
-                                                .Replace("END", "");
+                                            newTriggerScript = RemoveOuterBeginEnd(drow["Statement"].ToString());
                                         }
                                         //trim whitespace
                                         newTriggerScript=  newTriggerScript.Trim();
@@ -401,8 +399,7 @@ namespace ZalmeVo.Core.Database
                                         // With no marker present the body is rebuilt unchanged.
                                         if (drow["Statement"].ToString().Contains(_kTriggerUpdateSignifier))
                                         {
-                                            newTriggerScript = drow["Statement"].ToString().Replace("BEGIN", "")
-                                                .Replace("END", "");
+                                            newTriggerScript = RemoveOuterBeginEnd(drow["Statement"].ToString());
                                             var index1 = newTriggerScript.IndexOf(_kTriggerUpdateSignifier);
                                             var index2 = newTriggerScript.LastIndexOf(_kTriggerUpdateSignifier);
                                             newTriggerScript = newTriggerScript.Remove(index1 - 1,
@@ -410,8 +407,7 @@ namespace ZalmeVo.Core.Database
                                         }
                                         else
                                         {
-                                            newTriggerScript = drow["Statement"].ToString().Replace("BEGIN", "")
-                                                .Replace("END", "");
+                                            newTriggerScript = RemoveOuterBeginEnd(drow["Statement"].ToString());
                                         }
                                        
                                         //re add being end
@@ -484,8 +480,8 @@ namespace ZalmeVo.Core.Database
             var keyField = table.Attribute("primaryKey")?.Value;
             var tableName = table.Attribute("name")?.Value;
 
-            // Looks up the prefixed table name. Only the first column of the PRIMARY index comes
-            // back, so a composite key compares by that column alone.
+            // Looks up the prefixed table name. A composite key comes back as its columns in key
+            // order, joined by commas, and is compared without the schema's spaces.
             var key = GetPrimaryKeyFromSchema(_prefix + tableName, keyField ?? "");
 
             var sql = "";
@@ -508,7 +504,7 @@ namespace ZalmeVo.Core.Database
                         FrameworkLogger.Instance.Error(ex);
                     }
                 }
-                else if (key != keyField)
+                else if (key != keyField.Replace(" ", ""))
                 {
                     //Drop existing key
                     try
@@ -803,7 +799,7 @@ namespace ZalmeVo.Core.Database
             // This lookup names the schema 'labtech' directly, while IndexExists uses DATABASE().
             var query = "SELECT COLUMN_NAME FROM INFORMATION_SCHEMA.STATISTICS " +
                         "WHERE table_schema = 'labtech' AND table_name = '" + EscapeSqlLiteral(table) +
-                        "' AND index_name = 'PRIMARY';";
+                        "' AND index_name = 'PRIMARY' ORDER BY SEQ_IN_INDEX;";
 
             var pq = new ParameterizedQuery
             {
@@ -820,7 +816,7 @@ namespace ZalmeVo.Core.Database
                         var dr = dt.Rows[0];
                         if (dt.Columns.Count > 0)
                         {
-                            return dr["COLUMN_NAME"].ToString();
+                            return string.Join(",", dt.Rows.Cast<DataRow>().Select(row => row["COLUMN_NAME"].ToString()));
                         }
                     }
                 }
@@ -855,6 +851,21 @@ namespace ZalmeVo.Core.Database
                 }
             }
             return false;
+        }
+
+        /// <summary>
+        /// Takes off the BEGIN and END that wrap a trigger body, leaving any inside it, such as an
+        /// END IF; a body without them comes back trimmed.
+        /// </summary>
+        private static string RemoveOuterBeginEnd(string statement)
+        {
+            var body = statement.Trim();
+            if (body.StartsWith("BEGIN", StringComparison.OrdinalIgnoreCase) && body.EndsWith("END", StringComparison.OrdinalIgnoreCase))
+            {
+                body = body.Substring(5, body.Length - 8);
+            }
+
+            return body;
         }
 
         private static string EscapeSqlLiteral(string value)

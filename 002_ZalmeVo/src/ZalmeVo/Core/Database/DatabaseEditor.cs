@@ -287,34 +287,11 @@ namespace ZalmeVo.Core.Database
             return value.ToString();
         }
 
+        /// <summary>
+        /// Every value stays a bound parameter, whatever text it holds.
+        /// </summary>
         private Interfaces.IParameterizedQuery Validate(Interfaces.ParameterizedQuery pq)
         {
-            pq = UpdateAesQuery(pq);
-
-            return pq;
-        }
-
-        private Interfaces.ParameterizedQuery UpdateAesQuery(Interfaces.ParameterizedQuery pq)
-        {
-            var foundAesQueryParams = new List<Interfaces.QueryParameter>();
-
-            foreach (Interfaces.IQueryParameter param in pq.Parameters)
-            {
-                if (param.Data != null && param.Data.Contains("AES_ENCRYPT"))
-                {
-                    var aesParam = param as Interfaces.QueryParameter;
-
-                    if (!string.IsNullOrEmpty(param.Data) && !string.IsNullOrEmpty(param.Name))
-                    {
-                        pq.Query = pq.Query.Replace(
-                            new StringBuilder("@").Append(param.Name).ToString(), param.Data);
-                        foundAesQueryParams.Add(aesParam);
-                    }
-                }
-            }
-
-            foundAesQueryParams.All(p => pq.Parameters.Remove(p));
-
             return pq;
         }
 
@@ -538,6 +515,12 @@ namespace ZalmeVo.Core.Database
                     criteria.AppendFormat(" {0} = {1}", kv.Key, kv.Value);
                 else if (kv.Value is DateTime)
                     criteria.AppendFormat(" {0} = '{1}'", kv.Key, (kv.Value as DateTime?)?.ToString("yyyy-MM-dd HH:mm:ss"));
+                else
+                {
+                    string parameterName = "@criteria" + parameters.Count;
+                    criteria.AppendFormat(" {0} = {1}", kv.Key, parameterName);
+                    parameters.Add(new Interfaces.QueryParameter(parameterName, ValueToSql((object)kv.Value)));
+                }
             }
 
             string sql = $"Delete FROM {Table}  {criteria};";
@@ -571,6 +554,11 @@ namespace ZalmeVo.Core.Database
             {
                 criteria.AppendFormat("WHERE {0} in ({1})", ColumnName, string.Join(", ", Values.Select(s => $"'{(s as DateTime?)?.ToString("yyyy-MM-dd HH:mm:ss")}'").ToArray()));
             }
+            else
+            {
+                criteria.AppendFormat("WHERE {0} in ({1})", ColumnName, string.Join(", ", Values.Select((s, i) => "@value" + i).ToArray()));
+                parameters.AddRange(Values.Select((s, i) => new Interfaces.QueryParameter("@value" + i, ValueToSql((object)s))));
+            }
 
             string sql = string.Format("Delete FROM {0}  {1};", Table, criteria);
 
@@ -598,6 +586,11 @@ namespace ZalmeVo.Core.Database
             else if (Values.OfType<DateTime>().Any())
             {
                 criteria.AppendFormat("WHERE {0} not in ({1})", ColumnName, string.Join(", ", Values.Select(s => $"'{(s as DateTime?)?.ToString("yyyy-MM-dd HH:mm:ss")}'").ToArray()));
+            }
+            else
+            {
+                criteria.AppendFormat("WHERE {0} not in ({1})", ColumnName, string.Join(", ", Values.Select((s, i) => "@value" + i).ToArray()));
+                parameters.AddRange(Values.Select((s, i) => new Interfaces.QueryParameter("@value" + i, ValueToSql((object)s))));
             }
 
             string sql = string.Format("Delete FROM {0}  {1};", Table, criteria);
@@ -644,11 +637,8 @@ namespace ZalmeVo.Core.Database
                     {
                         if ((object)value != DBNull.Value)
                         {
-                            if (value is string)
-                            {
-                                if ((value as string) == "")
-                                    propertyInfo.SetValue(obj, null);
-                            }
+                            if ((value as string) == "")
+                                propertyInfo.SetValue(obj, null);
                             else if (propertyInfo.PropertyType == typeof(int?))
                                 propertyInfo.SetValue(obj, Convert.ToInt32(value));
                             else

@@ -35,10 +35,14 @@ namespace ZalmeVo.Core.Loader
         ? TaskScheduler.FromCurrentSynchronizationContext()
         : TaskScheduler.Current;
                 _modal?.Show();
-                // The continuation runs even if the action throws; the catch covers only failures
-                // while starting.
-                Task.Factory.StartNew(action).ContinueWith(_ =>
+                // The continuation runs even if the action throws, and logs that fault; the catch
+                // covers only failures while starting.
+                Task.Factory.StartNew(action).ContinueWith(task =>
                 {
+                    if (task.IsFaulted)
+                    {
+                        FrameworkLogger.Instance.Error(task.Exception, "Error running Async operation: " + action.Method.Name);
+                    }
                     onCompleteAction?.Invoke();
                     _modal?.Hide();
                 }, context);

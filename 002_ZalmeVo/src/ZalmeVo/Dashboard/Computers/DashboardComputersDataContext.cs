@@ -236,8 +236,9 @@ namespace ZalmeVo.Dashboard.Computers
         {
             try
             {
-                SelectedComputers.All(
-                    c => BelnetiaAction.PollManagementConsole(ControlCenter.ControlCenterInstance.DatabaseAccess as IControlCenter5, c));
+                // Every selected computer is polled, whatever the poll of another returned.
+                foreach (var c in SelectedComputers)
+                    BelnetiaAction.PollManagementConsole(ControlCenter.ControlCenterInstance.DatabaseAccess as IControlCenter5, c);
             }
             catch (Exception e)
             {
@@ -600,8 +601,8 @@ namespace ZalmeVo.Dashboard.Computers
                                 Message = "Deactivated the following computers: " + string.Join(" , ", endpointsToRemove)
                             }, false);
 
-                        SelectedComputers.All(
-                            c => BelnetiaAction.PollManagementConsole(ControlCenter.ControlCenterInstance.DatabaseAccess as IControlCenter5, c));
+                        foreach (var c in SelectedComputers)
+                            BelnetiaAction.PollManagementConsole(ControlCenter.ControlCenterInstance.DatabaseAccess as IControlCenter5, c);
 
                         if (error)
                         {
@@ -828,8 +829,9 @@ namespace ZalmeVo.Dashboard.Computers
 
         /// <summary>
         /// SelectedClient.Id below 0, or a null SelectedClient, means no client, and the lifted
-        /// comparison is false for null. Id 0 loads every client's computers without a WHERE
-        /// clause. A positive id filters the view, for example Id 12 gives "WHERE ClientID = 12".
+        /// comparison is false for null. Id 0 loads the computers of every client the user may
+        /// see. A positive id filters the view, for example Id 12 gives "WHERE ClientID = 12".
+        /// A load cancelled while it ran keeps what was shown before.
         /// </summary>
         public void RefreshData()
         {
@@ -842,8 +844,11 @@ namespace ZalmeVo.Dashboard.Computers
                 }
 
                 var computers = _databaseContext.Table("plugin_belnetia3_v_computersdatagrid", typeof(DashboardComputersComputer)).SelectAll(where);
+                if (_cancellationTokenSource?.IsCancellationRequested == true)
+                    return;
 
-                BgComputers = ((System.Collections.IEnumerable)computers).Cast<DashboardComputersComputer>().ToList();
+                var userClientIds = ControlCenter.ControlCenterInstance.UserSecClientsList.Split(',');
+                BgComputers = ((System.Collections.IEnumerable)computers).Cast<DashboardComputersComputer>().Where(c => userClientIds.Contains(c.ClientId)).ToList();
 
                 UpdateLastRefreshDateTimeStamp();
 
@@ -942,9 +947,9 @@ namespace ZalmeVo.Dashboard.Computers
 
         /// <summary>
         /// The continuation is attached without options, so it runs whether the load finished,
-        /// threw or was cancelled. That is what always hides the loader dialog. When called from
-        /// the UI thread, the captured synchronization context puts the continuation back on that
-        /// thread.
+        /// threw or was cancelled, and it logs a fault. That is what always hides the loader
+        /// dialog. When called from the UI thread, the captured synchronization context puts the
+        /// continuation back on that thread.
         /// </summary>
         public void RunCancellableAsync(Action<object> action, CancellationToken ct, Action onCompleteAction = null)
         {
@@ -965,8 +970,12 @@ namespace ZalmeVo.Dashboard.Computers
 
                 Task.Factory.StartNew(() => { action(ct); },
                                         ct)
-                     .ContinueWith(_ =>
+                     .ContinueWith(task =>
                      {
+                         if (task.IsFaulted)
+                         {
+                             Shared.Core.Logging.FrameworkLogger.Instance.Error(task.Exception, "Error loading computer data ");
+                         }
                          onCompleteAction?.Invoke();
                      }, uiScheduler);
             }

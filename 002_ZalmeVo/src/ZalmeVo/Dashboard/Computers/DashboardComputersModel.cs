@@ -115,13 +115,13 @@ namespace ZalmeVo.Dashboard.Computers
             }
             else
             {
-                // Only clients that have a BelnetiaSiteKeycode are included. DISTINCT removes only
-                // rows that are identical in every column. The software, processes and services
-                // joins can still give one computer several rows, for example two matching
-                // services in different states. InstallationStatus maps Running to "Installed",
-                // Stopped to "Installed with Issues", and any other state, including no matching
-                // service, to "Not Installed". AutoDeploy defaults to 1 here. GSMStatus is "N/A"
-                // for any OS containing MAC.
+                // Only the user's clients that have a BelnetiaSiteKeycode are included, as in the
+                // locations query. DISTINCT removes only rows that are identical in every column.
+                // The software, processes and services joins can still give one computer several
+                // rows, for example two matching services in different states. InstallationStatus
+                // maps Running to "Installed", Stopped to "Installed with Issues", and any other
+                // state, including no matching service, to "Not Installed". AutoDeploy defaults to
+                // 1 here. GSMStatus is "N/A" for any OS containing MAC.
                 ParameterizedQuery parameterizedQuery = new ParameterizedQuery()
                 {
                     Query = "SELECT DISTINCT " +
@@ -152,7 +152,9 @@ namespace ZalmeVo.Dashboard.Computers
                             "LEFT OUTER JOIN services ON computers.computerid = services.computerid AND services.name IN ('wrsvc','wsdaemon') " +
                             "LEFT OUTER JOIN plugin_belnetia3_computers ON plugin_belnetia3_computers.ComputerId = computers.ComputerID " +
                             "LEFT OUTER JOIN plugin_belnetia3_clients ON clients.clientID = plugin_belnetia3_clients.ClientID " +
-                        "WHERE plugin_belnetia3_clients.BelnetiaSiteKeycode IS NOT NULL"
+                        "WHERE plugin_belnetia3_clients.BelnetiaSiteKeycode IS NOT NULL " +
+                            "AND FIND_IN_SET(clients.ClientID, @ClientIds)",
+                    Parameters = new List<IQueryParameter> { new QueryParameter("@ClientIds", ControlCenterInstance.UserSecClientsList) }
                 };
                 foreach (DataRow row in ControlCenterInstance.DatabaseAccess.ParameterizedQuery(parameterizedQuery).Tables[0].Rows)
                 {

@@ -115,13 +115,15 @@ namespace ZalmeVo.Dashboard.Locations
 
         /// <summary>
         /// Keeps only the comma-separated entries that parse as int after trimming. For example, "
-        /// 3, x,7 " becomes "3,7". Null or empty input is returned unchanged.
+        /// 3, x,7 " becomes "3,7". When none is left, or the input is null or empty, it gives
+        /// "NULL", which matches no client.
         /// </summary>
         private static string SanitizeIdList(string ids)
         {
-            if (string.IsNullOrEmpty(ids)) return ids;
+            if (string.IsNullOrEmpty(ids)) return "NULL";
             int id;
-            return string.Join(",", ids.Split(',').Select(s => s.Trim()).Where(s => int.TryParse(s, out id)));
+            var list = string.Join(",", ids.Split(',').Select(s => s.Trim()).Where(s => int.TryParse(s, out id)));
+            return list == "" ? "NULL" : list;
         }
 
         private string _lastDataRefreshDate;

@@ -144,9 +144,14 @@ namespace ZalmeVo.LabTech.ControlCenter
         /// <param name="e">Argument of the event.</param>
         public void ShowDashboardEventHandler( object sender, EventArgs e )
         {
-            // The checks run in order: the agent plug-in must be enabled, then its Remote Agent
-            // setting, then this plug-in's initialization. Each failure shows its own message and
-            // stops.
+            // The checks run in order: this plug-in's initialization, which gives the database
+            // access the others read, then the agent plug-in must be enabled, then its Remote
+            // Agent setting. Each failure shows its own message and stops.
+            if ( !ControlCenterInstance.IsInitialized )
+            {
+                MessageBox.Show( "Still initializing plugin, try again in a few seconds.", Resources.PluginNameWithoutUnity );
+                return;
+            }
             if ( !CheckRemoteDllEnabled() )
             {
                 MessageBox.Show( "The remote agent is not enabled for the plugin. \nPlease enable " + Resources.RemotePluginName + " in the plugin manager.", Resources.PluginNameWithoutUnity );
@@ -155,12 +160,6 @@ namespace ZalmeVo.LabTech.ControlCenter
             if ( !CheckRemoteDllRemoteAgentEnabled() )
             {
                 MessageBox.Show( "Please enable Remote Agent setting for\n" + Resources.RemotePluginName + " in the plugin manager.", Resources.PluginNameWithoutUnity );
-                return;
-            }
-
-            if ( !ControlCenterInstance.IsInitialized )
-            {
-                MessageBox.Show( "Still initializing plugin, try again in a few seconds.", Resources.PluginNameWithoutUnity );
                 return;
             }
 

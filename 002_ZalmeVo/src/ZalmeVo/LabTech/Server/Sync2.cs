@@ -781,9 +781,10 @@ namespace ZalmeVo.LabTech.Server
                 if (dataSet.Tables.Count <= 0)
                     return;
 
-                if (dataSet.Tables[0] != null)
+                if (dataSet.Tables[0] != null && dataSet.Tables[0].Rows.Count > 0)
                 {
-                    // The old global settings are taken from their first row only.
+                    // The old global settings are taken from their first row only; an empty table
+                    // has none to copy.
                     DataRow globalSettingsRow = dataSet.Tables[0].Rows[0];
                     var query2 = new ParameterizedQuery
                     {
@@ -918,15 +919,15 @@ namespace ZalmeVo.LabTech.Server
                         }
                     }
                 }
+
+                // Marked complete only when every step above went through; after a step threw,
+                // the copy is tried again on the next start-up.
+                SetMigrationComplete();
             }
             catch (Exception e)
             {
                 FrameworkLogger.Instance.Error(e);
             }
-
-            // This runs after the catch, so the migration is marked complete even when a step
-            // above threw. Because of that it is never attempted again.
-            SetMigrationComplete();
         }
 
         private void MigrateAutoDeploy()
