@@ -65,7 +65,7 @@ namespace ZalmeVo.Tests
             {
                 var sync2 = Start(out _, out _);
 
-                RunTimedAction(sync2, "CachData");
+                RunTimedAction(sync2, "CacheAllData");
 
                 var infected = TestHost.Rows("SELECT * FROM plugin_belnetia3_computers WHERE ComputerId = 2").Rows[0];
                 Assert.Equal("e-1002", infected["EndpointId"]);

@@ -115,7 +115,7 @@ namespace ZalmeVo.Api
                 // Only an error body that has statusCode, error and error_description reaches the
                 // error list. Other failures are only logged, and the method falls through to
                 // return null.
-                CallApiError(json);
+                AddApiError(json);
             }
             catch (WebException ex)
             {
@@ -233,7 +233,7 @@ namespace ZalmeVo.Api
 	                    // The same request is sent a second time here, only to get an error body
 	                    // to report.
 	                    var apiErrorResponse = client.Execute(request);
-	                    CallApiError(JObject.Parse(apiErrorResponse.Content));
+	                    AddApiError(JObject.Parse(apiErrorResponse.Content));
                         return false;
                     }
                 }
@@ -308,7 +308,7 @@ namespace ZalmeVo.Api
 
                     // Reached only on a 200 that gave an empty token. The body is passed to error
                     // reporting.
-                    CallApiError(JObject.Parse(response.Content));
+                    AddApiError(JObject.Parse(response.Content));
                 }
             }
             catch (WebException ex)
@@ -325,7 +325,7 @@ namespace ZalmeVo.Api
             return false;
         }
 
-	    private void CallApiError(JObject response)
+	    private void AddApiError(JObject response)
 	    {
 			if(response != null && response["statusCode"] != null  && response["error"] != null && response["error_description"] != null)
             {
@@ -1027,10 +1027,9 @@ namespace ZalmeVo.Api
         }
 
         /// <summary>
-        /// Lists the admins at account level. The name mentions a site, but no site id is used in
-        /// the request.
+        /// Lists the admins at account level; no site id is used in the request.
         /// </summary>
-        public IList<BelnetiaSiteAdmin> GetAdminsForSite()
+        public IList<BelnetiaSiteAdmin> GetAdmins()
         {
             var admins = new List<BelnetiaSiteAdmin>();
             

@@ -60,7 +60,7 @@ namespace ZalmeVo.Core
             _apiModel.Load(false);
             var apiCaller = new ApiCaller(_apiModel);
 
-            var apiUser = apiCaller.GetAdminsForSite()
+            var apiUser = apiCaller.GetAdmins()
                 .FirstOrDefault(a => string.Equals(a.Email, _apiModel.Username, StringComparison.OrdinalIgnoreCase));
             if (apiUser == null)
             {

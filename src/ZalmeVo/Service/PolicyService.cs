@@ -435,7 +435,7 @@ namespace ZalmeVo.Service
         /// Sets the default policy for client
         /// </summary>
         /// <param name="selectedClients"></param>
-        public static void SetDefaultPolicyForClients(IList<DashboardClientClient> selectedClients)
+        public static void SetDefaultPolicyForClients(IList<DashboardClientsClient> selectedClients)
         {
             try
             {

@@ -63,7 +63,7 @@ namespace ZalmeVo.Core.MainPluginTimer
             });
         }
 
-        public void SetDevicesExecuteNow(bool executeNow)
+        public void SetExecuteNow(bool executeNow)
         {
             _host.ParameterizedNonQuery(new ParameterizedQuery
             {

@@ -8,6 +8,6 @@ namespace ZalmeVo.Core.MainPluginTimer
         bool CanExecute();
         TimerActionInfo GetTimerActionInfo();
         void UpdateLastActionExecution();
-        void SetDevicesExecuteNow(bool executeNow);
+        void SetExecuteNow(bool executeNow);
     }
 }

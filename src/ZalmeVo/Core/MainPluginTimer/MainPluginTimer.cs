@@ -98,7 +98,7 @@ namespace ZalmeVo.Core.MainPluginTimer
                                 {
                                     intervalTimedAction.ActionToExecute.Invoke();
                                     updatedTimerAction.UpdateLastActionExecution();
-                                    updatedTimerAction.SetDevicesExecuteNow(false);
+                                    updatedTimerAction.SetExecuteNow(false);
                                 }
                             }
                             catch (Exception ex)

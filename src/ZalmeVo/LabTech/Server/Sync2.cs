@@ -122,7 +122,7 @@ namespace ZalmeVo.LabTech.Server
                 // All three actions share the old plugin's settings table, so existing
                 // installations keep their interval settings.
                 _mainPluginTimer.AddIntervalTimedAction(new AutomateIntervalTimedAction("PolicyReset", ResetTempPolicies, host as IDatabaseAccess, "plugin_belnetia3_settings", Resources.PluginGuid)); // Kept settings name for anyone already using the old plugin.
-                _mainPluginTimer.AddIntervalTimedAction(new AutomateIntervalTimedAction("CacheData", CachData, host as IDatabaseAccess, "plugin_belnetia3_settings", Resources.PluginGuid)); // Kept settings name for anyone already using the old plugin.
+                _mainPluginTimer.AddIntervalTimedAction(new AutomateIntervalTimedAction("CacheData", CacheAllData, host as IDatabaseAccess, "plugin_belnetia3_settings", Resources.PluginGuid)); // Kept settings name for anyone already using the old plugin.
                 _mainPluginTimer.AddIntervalTimedAction(new AutomateIntervalTimedAction("CacheSites", CacheSites, host as IDatabaseAccess, "plugin_belnetia3_settings", Resources.PluginGuid)); // Kept settings name for anyone already using the old plugin.
                 _mainPluginTimer.Start();
 
@@ -138,7 +138,7 @@ namespace ZalmeVo.LabTech.Server
 
             try
             {
-                CreateRemoteCommandName("Belnetia Poll Manage Console", Resources.PollManagmentConsoleSvcCommandNumber, "Command the endpoint to poll the Belnetia SecureAnywhere management console.");
+                CreateRemoteCommand("Belnetia Poll Manage Console", Resources.PollManagmentConsoleSvcCommandNumber, "Command the endpoint to poll the Belnetia SecureAnywhere management console.");
             }
             catch (Exception e)
             {
@@ -150,7 +150,7 @@ namespace ZalmeVo.LabTech.Server
         /// Stored computer rows are reconciled only after fresh data has been cached from the
         /// service.
         /// </summary>
-        private void CachData()
+        private void CacheAllData()
         {
             _cacheData.CacheAll();
             FrameworkLogger.Instance.Info("Cached data from api", Verbosity.All);
@@ -653,7 +653,7 @@ namespace ZalmeVo.LabTech.Server
         {
         }
 
-        public void CreateRemoteCommandName(string name, string id, string description)
+        public void CreateRemoteCommand(string name, string id, string description)
         {
             // ON DUPLICATE KEY UPDATE makes repeated start-ups rewrite the same command row
             // instead of failing on the ID.
@@ -679,7 +679,7 @@ namespace ZalmeVo.LabTech.Server
                 ParameterizedQuery query = new ParameterizedQuery();
                 // INSERT IGNORE makes this safe to run on every start-up. Once the row with Id 1
                 // exists, nothing changes.
-                query.Query = $"INSERT IGNORE INTO {DatbaseSchema.Settings} (Id) VALUES (1);";
+                query.Query = $"INSERT IGNORE INTO {DatabaseSchema.Settings} (Id) VALUES (1);";
                 _host.ParameterizedNonQuery(query);
             }
             catch (Exception e)

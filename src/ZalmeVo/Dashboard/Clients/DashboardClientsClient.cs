@@ -2,7 +2,7 @@ using System;
 
 namespace ZalmeVo.Dashboard.Clients
 {
-	public class DashboardClientClient
+	public class DashboardClientsClient
 	{
 		public string ClientName { get; set; }
 		public int ClientId { get; set; }
