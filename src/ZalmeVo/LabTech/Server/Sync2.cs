@@ -40,7 +40,7 @@ namespace ZalmeVo.LabTech.Server
                 _cacheData = new CacheData(_host);
                 _apiModel = new ApiModel(_host);
                 _apiModel.HasConnection = true;
-                _databaseContext = new DatabaseContext(_host, Resources.AesKey, (Resources.AesIV)); 
+                _databaseContext = new DatabaseContext(_host, Resources.AesKey, Resources.AesIV); 
             }
             catch (Exception e)
             {
@@ -121,9 +121,9 @@ namespace ZalmeVo.LabTech.Server
                 _mainPluginTimer = new MainPluginTimer(30);
                 // All three actions share the old plugin's settings table, so existing
                 // installations keep their interval settings.
-                _mainPluginTimer.AddIntervalTimedAction(new AutomateIntervalTimedAction("PolicyReset", ResetTempPolicies, host as IDatabaseAccess, "plugin_belnetia3_settings", Resources.PluginGuid)); // Kept settings name for anyone already using the old plugin.
-                _mainPluginTimer.AddIntervalTimedAction(new AutomateIntervalTimedAction("CacheData", CacheAllData, host as IDatabaseAccess, "plugin_belnetia3_settings", Resources.PluginGuid)); // Kept settings name for anyone already using the old plugin.
-                _mainPluginTimer.AddIntervalTimedAction(new AutomateIntervalTimedAction("CacheSites", CacheSites, host as IDatabaseAccess, "plugin_belnetia3_settings", Resources.PluginGuid)); // Kept settings name for anyone already using the old plugin.
+                _mainPluginTimer.AddIntervalTimedAction(new AutomateIntervalTimedAction("PolicyReset", ResetTempPolicies, _host, "plugin_belnetia3_settings", Resources.PluginGuid)); // Kept settings name for anyone already using the old plugin.
+                _mainPluginTimer.AddIntervalTimedAction(new AutomateIntervalTimedAction("CacheData", CacheAllData, _host, "plugin_belnetia3_settings", Resources.PluginGuid)); // Kept settings name for anyone already using the old plugin.
+                _mainPluginTimer.AddIntervalTimedAction(new AutomateIntervalTimedAction("CacheSites", CacheSites, _host, "plugin_belnetia3_settings", Resources.PluginGuid)); // Kept settings name for anyone already using the old plugin.
                 _mainPluginTimer.Start();
 
                 // ResetTempPolicies depends on this editor. It is created here, after the timer
@@ -181,18 +181,18 @@ namespace ZalmeVo.LabTech.Server
         private void ResetTempPolicies()
         {
             _apiModel.Load(false);
-            var _apiCaller = new ApiCaller(_apiModel);
+            var apiCaller = new ApiCaller(_apiModel);
             foreach (var computerPolicyObj in _computerPolicyDatabaseEditor.SelectAll())
             {
                 var computerPolicy = (PluginBelnetia3ComputerPolicy) computerPolicyObj;
                 try
                 {
-                    if (computerPolicy.IsPolicyAssignmentTemporary && Convert.ToDateTime(computerPolicy.TemporaryPolicyExpireTimeUtc) < DateTime.UtcNow)
+                    if (computerPolicy.IsPolicyAssignmentTemporary && computerPolicy.TemporaryPolicyExpireTimeUtc < DateTime.UtcNow)
                     {
                         FrameworkLogger.Instance.Info($"Resetting temp policy { computerPolicy.CurrentlyAssignedPolicyName } on Computer ID: { computerPolicy.ComputerId} back to { computerPolicy.PreviouslyAssignedPolicyName}", Verbosity.All);
                         // The service call comes before any local change. If it throws, the row
                         // keeps its temporary state and is tried again on the next run.
-                        _apiCaller.SetComputerPolicy(computerPolicy.BelnetiaSiteId, computerPolicy.PreviouslyAssignedPolicyId, computerPolicy.EndpointId);
+                        apiCaller.SetComputerPolicy(computerPolicy.BelnetiaSiteId, computerPolicy.PreviouslyAssignedPolicyId, computerPolicy.EndpointId);
                         // ComputerLevelPolicySetting is set to "1" and the policy name goes back
                         // to the previous one, so the computers table matches the reverted
                         // assignment.
@@ -217,7 +217,7 @@ namespace ZalmeVo.LabTech.Server
                         computerPolicy.CurrentlyAssignedPolicyName = computerPolicy.PreviouslyAssignedPolicyName;
                         computerPolicy.PreviouslyAssignedPolicyId = "";
                         computerPolicy.PreviouslyAssignedPolicyName = "";
-                        computerPolicy.TemporaryPolicyExpireTimeUtc = System.DateTime.MinValue;
+                        computerPolicy.TemporaryPolicyExpireTimeUtc = DateTime.MinValue;
                         // The update flag is set, so the existing row is written back rather than
                         // a new one being added.
                         _computerPolicyDatabaseEditor.Insert(computerPolicy, true);
@@ -233,10 +233,10 @@ namespace ZalmeVo.LabTech.Server
             }
         }
 
-        private void PollManagementConsole(IControlCenter controlCenter, int computerid, bool is64Bit)
+        private void PollManagementConsole(IControlCenter controlCenter, int computerId, bool is64Bit)
         {
             // The bitness goes out as the lowercase text "true" or "false".
-            controlCenter.SendCommand(Convert.ToInt32(computerid), Convert.ToInt32(Resources.PollManagmentConsoleSvcCommandNumber), is64Bit.ToString().ToLower());
+            controlCenter.SendCommand(computerId, Convert.ToInt32(Resources.PollManagmentConsoleSvcCommandNumber), is64Bit.ToString().ToLower());
         }
 
         private void SetDatabaseVersion()
@@ -277,7 +277,7 @@ namespace ZalmeVo.LabTech.Server
         {
             try
             {
-                DatabaseCreator databaseCreator = new DatabaseCreator(ZalmeVo.Properties.Resources.DatabaseSchema, _host);
+                DatabaseCreator databaseCreator = new DatabaseCreator(Resources.DatabaseSchema, _host);
                 databaseCreator.CreateDatabase();
                 FrameworkLogger.Instance.Info("Database created", Verbosity.All);
             }
@@ -306,7 +306,7 @@ namespace ZalmeVo.LabTech.Server
             try
             {
                 DatabaseEditor alertTemplatesEditor = new DatabaseEditor("AlertTemplate", typeof(AlertTemplate), _host);
-                DatabaseEditor groupsTemplatesEditor = new DatabaseEditor("mastergroups", typeof(MasterGroup), _host);
+                DatabaseEditor groupsEditor = new DatabaseEditor("mastergroups", typeof(MasterGroup), _host);
                 DatabaseEditor groupAgentsEditor = new DatabaseEditor("groupagents", typeof(GroupAgents), _host);
 
                 // Both alert templates and the "Belnetia SecureAnywhere" group are looked up by
@@ -314,7 +314,7 @@ namespace ZalmeVo.LabTech.Server
                 var alertTemplateAutofixRestart = (AlertTemplate)alertTemplatesEditor.SelectOne("~Autofix Action Restart Service", "Name");
                 var alertTemplateTicketCreation = (AlertTemplate)alertTemplatesEditor.SelectOne("Default - Create Automate Ticket", "Name");
 
-                var group = (MasterGroup)groupsTemplatesEditor.SelectOne("Belnetia SecureAnywhere", "Name");
+                var group = (MasterGroup)groupsEditor.SelectOne("Belnetia SecureAnywhere", "Name");
 
                 var remoteMonitorProcessNotRunning = (GroupAgents)groupAgentsEditor.SelectOne("Belnetia Process Not Running", "Name");
                 // The monitor is created only when no monitor with this name exists. An existing
@@ -385,7 +385,7 @@ namespace ZalmeVo.LabTech.Server
         {
             try
             {
-                string ticket = string.Format("INSERT INTO " +
+                string alertTemplateSql = "INSERT INTO " +
                 "`alerttemplate` (" +
                 "`Name`, " +
                 "`Comment`, " +
@@ -400,13 +400,13 @@ namespace ZalmeVo.LabTech.Server
                 "'Admin'," +
                 "'2013-09-20 11:18:14'," +
                 "'','', " +
-                "'427d449d-4c6d-4679-9dd5-295b87c6014f')");
+                "'427d449d-4c6d-4679-9dd5-295b87c6014f')";
 
                 // The text passed here is an INSERT statement for the monitor's alert template,
                 // which holds the template's name and GUID.
                 Monitor monitorActiveInfections = new Monitor(Resources.Active_Infections, 
                                                               "Belnetia - Active Threat", 
-                                                              ticket, 
+                                                              alertTemplateSql, 
                                                               "Belnetia 3.0 - Trigger Scan With Cleanup",  
                                                               1536)
                 {
@@ -415,7 +415,7 @@ namespace ZalmeVo.LabTech.Server
 
                 Monitor monitorNotInstalled = new Monitor(Resources.Not_Installed, 
                                                           "Belnetia - Install Agent", 
-                                                          string.Format("INSERT INTO " +
+                                                          "INSERT INTO " +
                                                                         "`alerttemplate` (" +
                                                                         "`Name`, " +
                                                                         "`Comment`, " +
@@ -430,7 +430,7 @@ namespace ZalmeVo.LabTech.Server
                                                                         "'Admin'," +
                                                                         "'2013-09-20 11:18:14'," +
                                                                         "'','', " +
-                                                                        "'206d5a23-d148-42d1-984b-b5bc475a90e8')"),
+                                                                        "'206d5a23-d148-42d1-984b-b5bc475a90e8')",
                                                                         "Belnetia 3.0 - Install SecureAnywhere", 
                                                                         512)
                 {
@@ -439,7 +439,7 @@ namespace ZalmeVo.LabTech.Server
 
                 Monitor monitorRebootNeeded = new Monitor(Resources.Reboot_Needed, 
                                                           "Belnetia - Reboot", 
-                                                          string.Format("INSERT INTO " +
+                                                          "INSERT INTO " +
                                                                         "`alerttemplate` (" +
                                                                         "`Name`, " +
                                                                         "`Comment`, " +
@@ -455,7 +455,7 @@ namespace ZalmeVo.LabTech.Server
                                                                         "'2017-02-08 14:01:43', " +
                                                                         "'', " +
                                                                         "'', " +
-                                                                        "'a76d2514-6e09-4fb5-b1a4-2c1f5254c6c0')"),
+                                                                        "'a76d2514-6e09-4fb5-b1a4-2c1f5254c6c0')",
                                                                         "Belnetia 3.0 - Reboot Needed", 
                                                                         512)
                 {
@@ -521,25 +521,25 @@ namespace ZalmeVo.LabTech.Server
                 _host.ParameterizedNonQuery(new ParameterizedQuery { Query = sql });
             }
             // The same query runs again so the FolderID just created by the insert is read back.
-            var searchFolder = _host.ParameterizedScalarQuery(query);
+            var searchFolderId = _host.ParameterizedScalarQuery(query);
 
             query = new ParameterizedQuery { Query = "SELECT `FolderID` FROM `sensorchecks` WHERE `Name` = 'Anti Virus - Belnetia SecureAnywhere'" };
-            // Despite its name, this variable holds the search's FolderID. It is compared with the
-            // folder's ID to decide whether the search has to be moved.
-            string search = _host.ParameterizedScalarQuery(query);
-            if (string.IsNullOrEmpty(search))
+            // The search's FolderID is compared with the folder's ID to decide whether the search
+            // has to be moved.
+            string currentSearchFolderId = _host.ParameterizedScalarQuery(query);
+            if (string.IsNullOrEmpty(currentSearchFolderId))
             {
                 FrameworkLogger.Instance.Info("Adding Anti Virus - Belnetia SecureAnywhere search", Verbosity.All);
                 // The folder ID is concatenated into the statement unquoted, so it has to be the
                 // numeric ID read just above.
-                string addSearch = "INSERT INTO `sensorchecks` (`Name`, `SQL`, `QueryType`, `ListDATA`, `FolderID`, `GUID`) VALUES ('Anti Virus - Belnetia SecureAnywhere', 'Select DISTINCT Computers.ComputerID, Clients.Name as `Client Name`, Computers.Name as ComputerName, Computers.Domain, Computers.UserName, Services.`Name` as `Services_Name` from Computers, Clients, Services Where Computers.ClientID = Clients.ClientID and Services.ComputerID = Computers.ComputerID and ((Services.`Name` = \"WRSVC\"))', 4, 'Related - Services|Name (Services)|=|WRSVC|=||=|^', " + searchFolder + ", '39f22a45-1869-4568-9d67-12079eccb252');";
+                string addSearch = "INSERT INTO `sensorchecks` (`Name`, `SQL`, `QueryType`, `ListDATA`, `FolderID`, `GUID`) VALUES ('Anti Virus - Belnetia SecureAnywhere', 'Select DISTINCT Computers.ComputerID, Clients.Name as `Client Name`, Computers.Name as ComputerName, Computers.Domain, Computers.UserName, Services.`Name` as `Services_Name` from Computers, Clients, Services Where Computers.ClientID = Clients.ClientID and Services.ComputerID = Computers.ComputerID and ((Services.`Name` = \"WRSVC\"))', 4, 'Related - Services|Name (Services)|=|WRSVC|=||=|^', " + searchFolderId + ", '39f22a45-1869-4568-9d67-12079eccb252');";
                 FrameworkLogger.Instance.Info(addSearch, Verbosity.All);
                 _host.ParameterizedNonQuery(new ParameterizedQuery { Query = addSearch });
             }
-            else if (!search.Equals(searchFolder))
+            else if (!currentSearchFolderId.Equals(searchFolderId))
             {
                 FrameworkLogger.Instance.Info("Updating Anti Virus - Belnetia SecureAnywhere search folder location", Verbosity.All);
-                string updateSearch = "UPDATE `sensorchecks` SET `FolderID` = '" + searchFolder + "' WHERE `Name` = 'Anti Virus - Belnetia SecureAnywhere'";
+                string updateSearch = "UPDATE `sensorchecks` SET `FolderID` = '" + searchFolderId + "' WHERE `Name` = 'Anti Virus - Belnetia SecureAnywhere'";
                 _host.ParameterizedNonQuery(new ParameterizedQuery { Query = updateSearch });
             }
             else
@@ -559,14 +559,14 @@ namespace ZalmeVo.LabTech.Server
                 FrameworkLogger.Instance.Info("Starting groups installation", Verbosity.All);
 
                 string query = "SELECT `SensID` FROM `sensorchecks` WHERE `Name` = 'Anti Virus - Belnetia SecureAnywhere'";
-                ParameterizedQuery sensorScheckSQLQuery = new ParameterizedQuery { Query = query };
-                string sensordId = _host.ParameterizedScalarQuery(sensorScheckSQLQuery);
-                if (string.IsNullOrEmpty(sensordId))
+                ParameterizedQuery sensorCheckQuery = new ParameterizedQuery { Query = query };
+                string sensId = _host.ParameterizedScalarQuery(sensorCheckQuery);
+                if (string.IsNullOrEmpty(sensId))
                 {
                     FrameworkLogger.Instance.Info("Cannot continue group installation as there is no Anti Virus - Belnetia SecureAnywhere, which is required for the AutoJoinScript", Verbosity.All);
                     return;
                 }
-                string autoJoinScript = sensordId;
+                string autoJoinScript = sensId;
 
                 query = "SELECT `groupid` FROM `mastergroups` WHERE `Name` = 'AntiVirus Management'";
                 ParameterizedQuery groupSQLQuery = new ParameterizedQuery { Query = query };
@@ -699,13 +699,13 @@ namespace ZalmeVo.LabTech.Server
                 if (dataSet.Tables.Count <= 0)
                     return;
 
-                List<string> ClientIds = new List<string>();
-                string GlobalKey = "";
+                List<string> clientIds = new List<string>();
+                string globalKey = "";
                 
                 if (dataSet.Tables[0].Rows.Count > 0)
                 {
-                    GlobalKey = dataSet.Tables[0].Rows[0]["Value"].ToString();
-                    if (string.IsNullOrEmpty(GlobalKey))
+                    globalKey = dataSet.Tables[0].Rows[0]["Value"].ToString();
+                    if (string.IsNullOrEmpty(globalKey))
                         return;
                     
                     query = new ParameterizedQuery { Query = "SELECT * FROM `plugin_belnetia_clientsettings`;" };
@@ -720,19 +720,19 @@ namespace ZalmeVo.LabTech.Server
                             // Only clients that had auto-deploy on ("1") and no keycode of their
                             // own get the global key.
                             if ((row["autoDeploy"].ToString() == "1") && (string.IsNullOrEmpty(row["Keycode"].ToString())))
-                                ClientIds.Add(row["ClientID"].ToString());
+                                clientIds.Add(row["ClientID"].ToString());
                         }
                     }
 
-                    foreach (string ClientId in ClientIds)
+                    foreach (string clientId in clientIds)
                     {
                         ParameterizedQuery query2 = new ParameterizedQuery
                         {
                             Query = $"INSERT INTO `plugin_belnetia3_clients` (`ClientId`, `BelnetiaSiteKeycode`) VALUES (@ClientId, @BelnetiaSiteKeycode) ON DUPLICATE KEY UPDATE `BelnetiaSiteKeycode`=VALUES(BelnetiaSiteKeycode);",
                             Parameters = new List<IQueryParameter>
                             {
-                                new QueryParameter("@ClientId", ClientId),
-                                new QueryParameter("@BelnetiaSiteKeycode", GlobalKey)
+                                new QueryParameter("@ClientId", clientId),
+                                new QueryParameter("@BelnetiaSiteKeycode", globalKey)
                             }
                         };
                         _host.ParameterizedNonQuery(query2);
@@ -753,14 +753,14 @@ namespace ZalmeVo.LabTech.Server
                 string uid = "0";
                 try
                 {
-                    ParameterizedQuery query2 = new ParameterizedQuery
+                    ParameterizedQuery uidQuery = new ParameterizedQuery
                     {
                         Query = "SELECT `value` FROM `properties` WHERE `Name`='plugin_belnetia_uid';"
                     };
-                    DataSet dataSet2 = _host.ParameterizedQuery(query2);
-                    if (dataSet2.Tables.Count > 0 && dataSet2.Tables[0].Rows.Count > 0)
+                    DataSet uidDataSet = _host.ParameterizedQuery(uidQuery);
+                    if (uidDataSet.Tables.Count > 0 && uidDataSet.Tables[0].Rows.Count > 0)
                     {
-                        uid = dataSet2.Tables[0].Rows[0]["value"].ToString();
+                        uid = uidDataSet.Tables[0].Rows[0]["value"].ToString();
                     }
                 } catch (Exception e)
                 {
@@ -1047,7 +1047,7 @@ namespace ZalmeVo.LabTech.Server
                         Query = $"UPDATE `plugin_belnetia3_locations` SET `AutoDeploy`=@AutoDeploy WHERE `LocationId`={row["LocationId"]};",
                         Parameters = new List<IQueryParameter>
                         {
-                            new QueryParameter("@AutoDeploy", System.Convert.ToInt32(row["AutoDeploy"].ToString()) == 1 ? "0" : "1" )
+                            new QueryParameter("@AutoDeploy", Convert.ToInt32(row["AutoDeploy"].ToString()) == 1 ? "0" : "1" )
                         }
                     };
                     _host.ParameterizedNonQuery(query2);
@@ -1063,7 +1063,7 @@ namespace ZalmeVo.LabTech.Server
                         Query = $"UPDATE `plugin_belnetia3_computers` SET `AutoDeploy`=@AutoDeploy WHERE `ComputerId`={row["ComputerId"]};",
                         Parameters = new List<IQueryParameter>
                         {
-                            new QueryParameter("@AutoDeploy", System.Convert.ToInt32(row["AutoDeploy"].ToString()) == 1 ? "0" : "1" )
+                            new QueryParameter("@AutoDeploy", Convert.ToInt32(row["AutoDeploy"].ToString()) == 1 ? "0" : "1" )
                         }
                     };
                     _host.ParameterizedNonQuery(query2);
@@ -1169,7 +1169,7 @@ namespace ZalmeVo.LabTech.Server
             // Both lists are loaded outside the try blocks, so if loading fails, none of the three
             // reconciliations run.
             var uninstalled = _databaseContext.Table("plugin_belnetia3_v_uninstalled", typeof(Uninstalled)).SelectAll().Cast<Uninstalled>().ToList();
-            var computers = _databaseContext.Table("computers", typeof(Computers)).SelectAll().Cast<Computers>().ToList().Select(u => (object)u.ComputerID).ToList();
+            var computerIds = _databaseContext.Table("computers", typeof(Computers)).SelectAll().Cast<Computers>().ToList().Select(u => (object)u.ComputerID).ToList();
 
             // Reconcile computers
             try
@@ -1224,7 +1224,7 @@ namespace ZalmeVo.LabTech.Server
                 }
 
                 // Rows of computers that no longer exist in the computers table are removed.
-                _databaseContext.Table("plugin_belnetia3_computers", typeof(PluginBelnetia3ComputersNullable)).DeleteNotIn("ComputerID", computers);
+                _databaseContext.Table("plugin_belnetia3_computers", typeof(PluginBelnetia3ComputersNullable)).DeleteNotIn("ComputerID", computerIds);
                 
                 FrameworkLogger.Instance.Info("Reconciled computer data.", Verbosity.All);
             }
@@ -1243,7 +1243,7 @@ namespace ZalmeVo.LabTech.Server
                     _databaseContext.Table("plugin_belnetia3_threathistory", typeof(PluginBelnetia3ThreatHistory)).DeleteIn("ComputerID", uninstalled.Select(u => (object)u.ComputerID).ToList());
                 }
 
-                _databaseContext.Table("plugin_belnetia3_threathistory", typeof(PluginBelnetia3ThreatHistory)).DeleteNotIn("ComputerID", computers);
+                _databaseContext.Table("plugin_belnetia3_threathistory", typeof(PluginBelnetia3ThreatHistory)).DeleteNotIn("ComputerID", computerIds);
 
                 FrameworkLogger.Instance.Info("Reconciled threat history.", Verbosity.All);
             }
@@ -1260,7 +1260,7 @@ namespace ZalmeVo.LabTech.Server
                     _databaseContext.Table("plugin_belnetia3_computer_policies", typeof(PluginBelnetia3ComputerPolicy)).DeleteIn("ComputerID", uninstalled.Select(u => (object)u.ComputerID).ToList());
                 }
 
-                _databaseContext.Table("plugin_belnetia3_computer_policies", typeof(PluginBelnetia3ComputerPolicy)).DeleteNotIn("ComputerID", computers);
+                _databaseContext.Table("plugin_belnetia3_computer_policies", typeof(PluginBelnetia3ComputerPolicy)).DeleteNotIn("ComputerID", computerIds);
 
                 FrameworkLogger.Instance.Info("Reconciled policy data.", Verbosity.All);
             }
