@@ -33,8 +33,7 @@ namespace Shared.Core
         {
             get
             {
-                var rootFolderPath = Path.GetTempPath() + "LabTech Plugins/";
-                return rootFolderPath;
+                return Path.GetTempPath() + "LabTech Plugins/";
             }
         }
 
@@ -51,29 +50,29 @@ namespace Shared.Core
         {
             // The ID ranges from 0 to 10287951 and ties the info line to its error entry. It is
             // random, so two errors can share an ID.
-            var randomMessage = _rnd.Next(10287952);
-            Info("*** ERROR - Check Error log for ID " + randomMessage);
-            Write(string.Format("{0}{1}{2}{3}{4}{5}", Environment.NewLine, randomMessage, Environment.NewLine,
+            var errorId = _rnd.Next(10287952);
+            Info("*** ERROR - Check Error log for ID " + errorId);
+            Write(string.Format("{0}{1}{2}{3}{4}{5}", Environment.NewLine, errorId, Environment.NewLine,
                 exception.Message, Environment.NewLine, exception.StackTrace), LoggerType.Error);
         }
 
         public void Error(Exception exception, string customMessage)
         {
-            var randomMessage = _rnd.Next(10287952);
-            Info("*** ERROR - Check Error log for ID " + randomMessage);
+            var errorId = _rnd.Next(10287952);
+            Info("*** ERROR - Check Error log for ID " + errorId);
             Write(
-                string.Format("{0}{1}{2}{3}{4}{5}{6}{7}", Environment.NewLine, randomMessage, Environment.NewLine,
+                string.Format("{0}{1}{2}{3}{4}{5}{6}{7}", Environment.NewLine, errorId, Environment.NewLine,
                     customMessage, Environment.NewLine, exception.Message, Environment.NewLine, exception.StackTrace),
                 LoggerType.Error);
         }
 
         public void Error(string message)
         {
-            var randomMessage = _rnd.Next(10287952);
-            Info("*** ERROR - Check Error log for ID " + randomMessage);
+            var errorId = _rnd.Next(10287952);
+            Info("*** ERROR - Check Error log for ID " + errorId);
             // With no exception available, Environment.StackTrace records the caller's stack at
             // this point.
-            Write(string.Format("{0}{1}{2}{3}{4}{5}", Environment.NewLine, randomMessage, Environment.NewLine,
+            Write(string.Format("{0}{1}{2}{3}{4}{5}", Environment.NewLine, errorId, Environment.NewLine,
                 message,
                 Environment.NewLine, Environment.StackTrace), LoggerType.Error);
         }
@@ -82,9 +81,7 @@ namespace Shared.Core
         {
             // Every write first ensures the folder exists. If creation fails, CreateDirectory
             // throws rather than returning false.
-            var valid = Validate();
-
-            if (!valid)
+            if (!EnsureFolderExists())
             {
                 return;
             }
@@ -112,7 +109,7 @@ namespace Shared.Core
                    message + Environment.NewLine;
         }
 
-        private bool Validate()
+        private bool EnsureFolderExists()
         {
             // RootFolderPath already ends in '/', so this path holds a doubled slash, which
             // Windows path handling tolerates.

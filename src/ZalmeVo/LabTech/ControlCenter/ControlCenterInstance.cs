@@ -4,7 +4,6 @@ using LabTech.Interfaces;
 using ZalmeVo.Core;
 using ZalmeVo.Dashboard.Navigation;
 using ZalmeVo.Properties;
-using Convert = System.Convert;
 
 namespace ZalmeVo.LabTech.ControlCenter
 {
@@ -25,7 +24,6 @@ namespace ZalmeVo.LabTech.ControlCenter
         public static bool IsInitialized { get; set; }
         public static ZalmeVo.Tabs.Computer.Navigation.ComputerTabNavigationUserControl ComputersTabNavigationUserControl { get; set; }
         public static string UserId { get; set; }
-        private static string _userSecClientsList;
         /// <summary>
         /// Runs a query on every read, so the value is always current; the result is a
         /// comma-separated list of client ids, empty when the user has no rows.
@@ -34,12 +32,10 @@ namespace ZalmeVo.LabTech.ControlCenter
             get {
                 // UserId is escaped because it goes into the SQL text; a null UserId gives an
                 // empty quoted value.
-                string clientSearchList = $"SELECT DISTINCT ClientId FROM usersec WHERE UserID = '{EscapeSqlString(UserId)}'";
-                _userSecClientsList = string.Join(",", ControlCenter6.GetValues(clientSearchList).ToArray());
-                return _userSecClientsList;
+                string query = $"SELECT DISTINCT ClientId FROM usersec WHERE UserID = '{EscapeSqlString(UserId)}'";
+                return string.Join(",", ControlCenter6.GetValues(query).ToArray());
             }
             }
-        private static string _userSecComputersList;
         /// <summary>
         /// Same as UserSecClientsList but for computer ids, also queried on each read.
         /// </summary>
@@ -47,9 +43,8 @@ namespace ZalmeVo.LabTech.ControlCenter
         {
             get
             {
-                string clientSearchList = $"SELECT DISTINCT ComputerId FROM usersec WHERE UserID = '{EscapeSqlString(UserId)}'";
-                _userSecComputersList = string.Join(",", ControlCenter6.GetValues(clientSearchList).ToArray());
-                return _userSecComputersList;
+                string query = $"SELECT DISTINCT ComputerId FROM usersec WHERE UserID = '{EscapeSqlString(UserId)}'";
+                return string.Join(",", ControlCenter6.GetValues(query).ToArray());
             }
         }
 

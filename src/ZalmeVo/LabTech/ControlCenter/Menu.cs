@@ -9,7 +9,6 @@ using Shared.Core.Logging;
 using ZalmeVo.Api;
 using ZalmeVo.Core;
 using ZalmeVo.Dashboard;
-using ZalmeVo.LabTech.ControlCenter;
 using ZalmeVo.Properties;
 using MessageBox = System.Windows.MessageBox;
 using System.ComponentModel;
@@ -167,9 +166,9 @@ namespace ZalmeVo.LabTech.ControlCenter
             // not restore it by itself.
             if ( _dashboardWindow != null )
             {
-                if ( System.Windows.WindowState.Minimized == _dashboardWindow.WindowState )
+                if ( WindowState.Minimized == _dashboardWindow.WindowState )
                 {
-                    _dashboardWindow.WindowState = System.Windows.WindowState.Normal;
+                    _dashboardWindow.WindowState = WindowState.Normal;
                 }
                 _dashboardWindow.Activate();
                 return;

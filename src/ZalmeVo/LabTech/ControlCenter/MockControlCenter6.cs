@@ -338,18 +338,14 @@ namespace ZalmeVo.LabTech.ControlCenter
         /// </summary>
         public DataSet GetDataSet(string query)
         {
-            var dataSet = new DataSet();
-
             var statement = new ParameterizedQuery()
             {
                 Query = query
             };
 
-            // The DataSet created above is replaced here. ParameterizedQuery never returns null,
-            // so a failed query gives back an empty DataSet with no tables.
-            dataSet = ParameterizedQuery(statement);
-
-            return dataSet;
+            // ParameterizedQuery never returns null, so a failed query gives back an empty DataSet
+            // with no tables.
+            return ParameterizedQuery(statement);
         }
 
         public DataSet ParameterizedQuery(IParameterizedQuery statement)

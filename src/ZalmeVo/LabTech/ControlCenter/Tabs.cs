@@ -131,29 +131,28 @@ namespace ZalmeVo.LabTech.ControlCenter
         /// <summary>
         /// A tab that hosts the WPF control made by createControl.
         /// </summary>
-        private TabPage CreateTab(Func<System.Windows.UIElement> createControl)
+        private TabPage CreateTab(Func<UIElement> createControl)
         {
             var tabPage = new TabPage(Resources.PluginName);
             
-            UserControl helloUserControl = new UserControl();
+            UserControl tabUserControl = new UserControl();
             // The WPF control must be created on the WPF application's dispatcher thread. Invoke
             // blocks until it is built, so tabPage is complete when it is returned.
             // Application.Current must be non-null here.
             System.Windows.Application.Current.Dispatcher.Invoke(() =>
             {          
-                var utilityTabUserControl = createControl();
-                ElementHost host1 = new ElementHost();
-                host1.Child = utilityTabUserControl;
-                host1.BringToFront();
-                host1.Dock = DockStyle.Fill;
+                ElementHost elementHost = new ElementHost();
+                elementHost.Child = createControl();
+                elementHost.BringToFront();
+                elementHost.Dock = DockStyle.Fill;
 
-                helloUserControl.Controls.Add(host1);
-                helloUserControl.Dock = DockStyle.Fill;
+                tabUserControl.Controls.Add(elementHost);
+                tabUserControl.Dock = DockStyle.Fill;
 
                 // The handler is attached before the tab is added to any parent, so the first
                 // ParentChanged is seen.
                 tabPage.ParentChanged += OnTabLoad;
-                tabPage.Controls.Add(helloUserControl);
+                tabPage.Controls.Add(tabUserControl);
             });
             return tabPage;
         }

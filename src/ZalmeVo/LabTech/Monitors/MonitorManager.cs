@@ -65,7 +65,7 @@ namespace ZalmeVo.LabTech.Monitors
 
                     if (monitor.HasCustomAlertTemplate)
                     {
-                        AlertTemplate alertTemplate = AttachAlertTemplate(monitor);
+                        AlertTemplate alertTemplate = GetOrCreateAlertTemplate(monitor);
                         // Read again after the write so the agent carries the stored row's id
                         // before the template is attached.
                         agent = _databaseContext.Table("Agents", typeof(Agent)).SelectOne(monitor.MonitorName, "Name");
@@ -100,7 +100,7 @@ namespace ZalmeVo.LabTech.Monitors
             if (monitor.AlertTemplateName != null)
             {
                 agent.AlertAction = alertTemplate.AlertActionID;
-                _databaseContext.Table("Agents", typeof(Monitors.Agent)).Insert(agent, true);
+                _databaseContext.Table("Agents", typeof(Agent)).Insert(agent, true);
             }
         }
 
@@ -109,26 +109,26 @@ namespace ZalmeVo.LabTech.Monitors
         /// least one schedule row; a template still missing after the import, or a missing script,
         /// throws NullReferenceException.
         /// </summary>
-        private AlertTemplate AttachAlertTemplate(Monitor monitor)
+        private AlertTemplate GetOrCreateAlertTemplate(Monitor monitor)
         {
 
             AlertTemplate alertTemplate;
 
-            alertTemplate = _databaseContext.Table("AlertTemplate", typeof(Monitors.AlertTemplate)).SelectOne(monitor.AlertTemplateName, "Name");
+            alertTemplate = _databaseContext.Table("AlertTemplate", typeof(AlertTemplate)).SelectOne(monitor.AlertTemplateName, "Name");
             if (alertTemplate == null)
             {
                 _databaseContext.ImportQuery(monitor.AlertTemplateSql);
-                alertTemplate = _databaseContext.Table("AlertTemplate", typeof(Monitors.AlertTemplate)).SelectOne(monitor.AlertTemplateName, "Name");
+                alertTemplate = _databaseContext.Table("AlertTemplate", typeof(AlertTemplate)).SelectOne(monitor.AlertTemplateName, "Name");
             }
-            LtScript script = _databaseContext.Table("lt_scripts", typeof(Monitors.LtScript)).SelectOne(monitor.AlertTemplateScriptName, "ScriptName");
+            LtScript script = _databaseContext.Table("lt_scripts", typeof(LtScript)).SelectOne(monitor.AlertTemplateScriptName, "ScriptName");
 
             // Only checks whether any schedule exists for this template; existing schedules are
             // left unchanged.
-            AlertTemplates alertTemplateObject = _databaseContext.Table("AlertTemplates", typeof(Monitors.AlertTemplates)).SelectOne(alertTemplate.AlertActionID, "AlertActionID", false);
+            AlertTemplates alertSchedule = _databaseContext.Table("AlertTemplates", typeof(AlertTemplates)).SelectOne(alertTemplate.AlertActionID, "AlertActionID", false);
 
-            if (alertTemplateObject == null)
+            if (alertSchedule == null)
             {
-                alertTemplateObject = new Monitors.AlertTemplates
+                alertSchedule = new AlertTemplates
                 {
                     AlertID = null,
                     AlertActionID = alertTemplate.AlertActionID,
@@ -142,7 +142,7 @@ namespace ZalmeVo.LabTech.Monitors
                     Message = "",
                     Trump = 0
                 };
-                _databaseContext.Table("AlertTemplates", typeof(Monitors.AlertTemplates)).Insert(alertTemplateObject, false);
+                _databaseContext.Table("AlertTemplates", typeof(AlertTemplates)).Insert(alertSchedule, false);
             }
 
             return alertTemplate;

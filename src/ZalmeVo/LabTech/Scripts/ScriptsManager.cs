@@ -100,16 +100,12 @@ namespace ZalmeVo.LabTech.Scripts
             List<IScriptsFolderRow> scriptFolders = GetScriptFolders(scriptXDocument);
             foreach (IScriptsFolderRow scriptFolder in scriptFolders)
             {
-                string guid = scriptFolder.GUID;
-                string name = scriptFolder.Name;
-                string parentId = scriptFolder.ParentID;
-
                 ParameterizedQuery folderQuery = new ParameterizedQuery();
                 folderQuery.Parameters = new List<IQueryParameter>
                 {
-                    new QueryParameter("@GUID", guid),
-                    new QueryParameter("@Name", name),
-                    new QueryParameter("@ParentId", parentId)
+                    new QueryParameter("@GUID", scriptFolder.GUID),
+                    new QueryParameter("@Name", scriptFolder.Name),
+                    new QueryParameter("@ParentId", scriptFolder.ParentID)
                 };
                 // A folder counts as present if either its GUID or its name matches, so a
                 // same-named folder with another GUID stops the insert.
@@ -135,10 +131,10 @@ namespace ZalmeVo.LabTech.Scripts
         {
             List<IScriptsFolderRow> scriptFolders = new List<IScriptsFolderRow>();
             /* ScriptFolders: */
-            IEnumerable<XElement> xmlStringScriptsFolders = scriptXDocument.Descendants("ScriptFolder");
-            foreach (XElement xmlStringScriptFolder in xmlStringScriptsFolders)
+            IEnumerable<XElement> scriptFolderElements = scriptXDocument.Descendants("ScriptFolder");
+            foreach (XElement scriptFolderElement in scriptFolderElements)
             {
-                XElement xDataScriptFolder = xmlStringScriptFolder.Descendants("Table").FirstOrDefault();
+                XElement xDataScriptFolder = scriptFolderElement.Descendants("Table").FirstOrDefault();
                 ScriptsFolderRow scriptFolder = new ScriptsFolderRow();
                 // ReSharper disable once PossibleNullReferenceException
                 foreach (PropertyInfo propertyInfo in typeof(ScriptsFolderRow).GetProperties())

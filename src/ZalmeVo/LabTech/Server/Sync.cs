@@ -33,7 +33,7 @@ namespace ZalmeVo.LabTech.Server
         {
             try
             {
-                ReconcileThreats();
+                PurgeOldThreatHistory();
             }
             catch (Exception ex)
             {
@@ -41,7 +41,7 @@ namespace ZalmeVo.LabTech.Server
             }
         }
 
-        private void ReconcileThreats()
+        private void PurgeOldThreatHistory()
         {
             _databaseContext.ImportQuery("DELETE FROM plugin_belnetia3_threathistory WHERE DATEDIFF(CURRENT_DATE(), LastSeen) >= 90;");
         }
