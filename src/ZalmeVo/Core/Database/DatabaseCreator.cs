@@ -48,11 +48,7 @@ namespace ZalmeVo.Core.Database
             // A missing prefix gives null, and null joins into strings as nothing, so names are
             // then used without a prefix. ElementAt(0) throws when the schema has no Database
             // element.
-            _prefix =
-                _schema.Descendants("Database").ElementAt(0).Attribute("prefix") == null
-                    ? null
-                    : _schema.Descendants("Database")
-                        .ElementAt(0).Attribute("prefix")?.Value;
+            _prefix = _schema.Descendants("Database").ElementAt(0).Attribute("prefix")?.Value;
 
             var tables = _schema.Descendants("Table").ToList();
             tables.ForEach(CreateTable);
@@ -69,9 +65,9 @@ namespace ZalmeVo.Core.Database
         private void AddIndexes(XElement index)
         {
             string sql = string.Empty;
-            var tableName = index.Attribute("table") != null ? index.Attribute("table")?.Value : null;
-            var indexName = index.Attribute("name") != null ? index.Attribute("name")?.Value : null;
-            var idxType = index.Attribute("type") != null ? index.Attribute("type")?.Value : null;
+            var tableName = index.Attribute("table")?.Value;
+            var indexName = index.Attribute("name")?.Value;
+            var indexType = index.Attribute("type")?.Value;
             var isOnLabTechTable = index.Attribute("labtechtable") != null
                 ? index.Attribute("labtechtable")?.Value.ToLower()
                 : "";
@@ -110,9 +106,9 @@ namespace ZalmeVo.Core.Database
                     if (!IndexExists(tableName ?? "", _prefix + indexName))
                     {
                         sql =isOnLabTechTable == "true"
-                            ? "CREATE " + idxType + " INDEX  " + _prefix + indexName + " ON " + tableName +
+                            ? "CREATE " + indexType + " INDEX  " + _prefix + indexName + " ON " + tableName +
                               " (" + columnList + ")"
-                            : "CREATE " + idxType + " INDEX  " + _prefix + indexName + " ON " + _prefix +
+                            : "CREATE " + indexType + " INDEX  " + _prefix + indexName + " ON " + _prefix +
                               tableName + " (" + columnList + ")";
                         if (!string.IsNullOrEmpty(sql))
                         {
@@ -129,9 +125,9 @@ namespace ZalmeVo.Core.Database
                     if (!IndexExists(_prefix + tableName, _prefix + indexName))
                     {
                         sql =isOnLabTechTable == "true"
-                            ? "CREATE " + idxType + " INDEX  " + _prefix + indexName + " ON " + tableName +
+                            ? "CREATE " + indexType + " INDEX  " + _prefix + indexName + " ON " + tableName +
                               " (" + columnList + ")"
-                            : "CREATE " + idxType + " INDEX  " + _prefix + indexName + " ON " + _prefix +
+                            : "CREATE " + indexType + " INDEX  " + _prefix + indexName + " ON " + _prefix +
                               tableName + " (" + columnList + ")";
                         
                         if (!string.IsNullOrEmpty(sql))
@@ -227,10 +223,10 @@ namespace ZalmeVo.Core.Database
                             {
                                 if (dataSet.Tables.Count > 0)
                                 {
-                                    var tableCnt = dataSet.Tables[0];
-                                    if (tableCnt.Rows.Count > 0)
+                                    var triggerTable = dataSet.Tables[0];
+                                    if (triggerTable.Rows.Count > 0)
                                     {
-                                        var drow = tableCnt.Rows[0];
+                                        var drow = triggerTable.Rows[0];
 
                                         //check to see if we've already added to this trigger
                                         var newTriggerScript = "";
@@ -240,16 +236,16 @@ namespace ZalmeVo.Core.Database
                                             // off; the pair is added back around the whole body
                                             // further down.
                                             newTriggerScript = RemoveOuterBeginEnd(drow["Statement"].ToString());
-                                            var index1 = newTriggerScript.IndexOf(_kTriggerUpdateSignifier);
-                                            var index2 = newTriggerScript.LastIndexOf(_kTriggerUpdateSignifier);
+                                            var firstMarkerIndex = newTriggerScript.IndexOf(_kTriggerUpdateSignifier);
+                                            var lastMarkerIndex = newTriggerScript.LastIndexOf(_kTriggerUpdateSignifier);
                                             // Cuts from one character before the first marker
                                             // through the end of the last marker. With markers at
                                             // 40 and 100, length 14, that removes 75 characters
                                             // starting at 39. This drops the earlier addon block
                                             // so repeated runs replace it rather than stack a
                                             // second copy.
-                                            newTriggerScript = newTriggerScript.Remove(index1 - 1,
-                                                index2 - index1 + _kTriggerUpdateSignifier.Length + 1);
+                                            newTriggerScript = newTriggerScript.Remove(firstMarkerIndex - 1,
+                                                lastMarkerIndex - firstMarkerIndex + _kTriggerUpdateSignifier.Length + 1);
                                         }
                                         else
                                         {
@@ -387,10 +383,10 @@ namespace ZalmeVo.Core.Database
                             {
                                 if (dataSet.Tables.Count > 0)
                                 {
-                                    var tableCnt = dataSet.Tables[0];
-                                    if (tableCnt.Rows.Count > 0)
+                                    var triggerTable = dataSet.Tables[0];
+                                    if (triggerTable.Rows.Count > 0)
                                     {
-                                        var drow = tableCnt.Rows[0];
+                                        var drow = triggerTable.Rows[0];
 
                                         //check to see if we've already added to this trigger
                                         var newTriggerScript = "";
@@ -400,10 +396,10 @@ namespace ZalmeVo.Core.Database
                                         if (drow["Statement"].ToString().Contains(_kTriggerUpdateSignifier))
                                         {
                                             newTriggerScript = RemoveOuterBeginEnd(drow["Statement"].ToString());
-                                            var index1 = newTriggerScript.IndexOf(_kTriggerUpdateSignifier);
-                                            var index2 = newTriggerScript.LastIndexOf(_kTriggerUpdateSignifier);
-                                            newTriggerScript = newTriggerScript.Remove(index1 - 1,
-                                                index2 - index1 + _kTriggerUpdateSignifier.Length + 1);
+                                            var firstMarkerIndex = newTriggerScript.IndexOf(_kTriggerUpdateSignifier);
+                                            var lastMarkerIndex = newTriggerScript.LastIndexOf(_kTriggerUpdateSignifier);
+                                            newTriggerScript = newTriggerScript.Remove(firstMarkerIndex - 1,
+                                                lastMarkerIndex - firstMarkerIndex + _kTriggerUpdateSignifier.Length + 1);
                                         }
                                         else
                                         {
@@ -609,33 +605,27 @@ namespace ZalmeVo.Core.Database
                 {
                     try
                     {
-                        var sb = new StringBuilder();
+                        var schemaColumn = columns.Where(c => c.Attribute("name")?.Value.ToLower() == row["COLUMN_NAME"].ToString().ToLower()).ToList().FirstOrDefault();
 
-                        foreach (DataColumn col in dt.Columns)
-                            sb.AppendFormat("{0} ", row[col]);
-                        sb.AppendLine();
-
-                        var col1 = columns.Where(c => c.Attribute("name")?.Value.ToLower() == row["COLUMN_NAME"].ToString().ToLower()).ToList().FirstOrDefault();
-
-                        if (col1 != null)
+                        if (schemaColumn != null)
                         {
                             // Convert.ToBoolean treats a missing attribute as false, so nullable
                             // and identity default to NOT NULL and no auto_increment.
-                            string nullable = Convert.ToBoolean(col1.Attribute("null")?.Value) ? "YES" : "NO";
-                            bool identity = Convert.ToBoolean(col1.Attribute("identity")?.Value);
+                            string nullable = Convert.ToBoolean(schemaColumn.Attribute("null")?.Value) ? "YES" : "NO";
+                            bool identity = Convert.ToBoolean(schemaColumn.Attribute("identity")?.Value);
 
                             // A column is modified when its type, nullability, default or
                             // auto_increment flag differs from the schema. auto_increment is found
                             // by searching every value in the row, so it works whichever column
                             // EXTRA lands in.
-                            if ((col1.Attribute("type")?.Value.ToLower() != row["COLUMN_TYPE"].ToString().ToLower())
+                            if ((schemaColumn.Attribute("type")?.Value.ToLower() != row["COLUMN_TYPE"].ToString().ToLower())
                                 || (row["IS_NULLABLE"].ToString() != nullable)
-                                || (!AreEqual(col1.Attribute("default")?.Value, row["COLUMN_DEFAULT"]))
+                                || (!AreEqual(schemaColumn.Attribute("default")?.Value, row["COLUMN_DEFAULT"]))
                                 || (identity != row.ItemArray.Contains("auto_increment"))
                             )
                             {
                                 sql.Append(GetAlterColumnSql("MODIFY", _prefix + table.Attribute("name")?.Value,
-                                    col1));
+                                    schemaColumn));
                             }
                         }
                     }
@@ -662,7 +652,7 @@ namespace ZalmeVo.Core.Database
                 }
 
                 //STart building drop statement
-                var colstodrop = existingColumns
+                var columnsToDrop = existingColumns
                     .Where(
                         p =>
                             !columns.Any(
@@ -670,27 +660,27 @@ namespace ZalmeVo.Core.Database
                                     string.Equals(p2.Attribute("name")?.Value, p,
                                         StringComparison.OrdinalIgnoreCase)));
 
-                if (colstodrop.Count() > 0)
+                if (columnsToDrop.Count() > 0)
                 {
-                    var dropsb = new StringBuilder();
-                    dropsb.AppendLine("ALTER TABLE " + _prefix + table.Attribute("name")?.Value + " ");
+                    var dropSql = new StringBuilder();
+                    dropSql.AppendLine("ALTER TABLE " + _prefix + table.Attribute("name")?.Value + " ");
 
                     int i = 0;
-                    foreach (var col in colstodrop)
+                    foreach (var col in columnsToDrop)
                     {
-                        dropsb.Append(" DROP COLUMN " + col + " ");
+                        dropSql.Append(" DROP COLUMN " + col + " ");
                         // The lazy query is counted again on each pass. The count is the same each
                         // time because neither list changes here, so commas go between entries and
                         // none follows the last.
-                        if (++i < colstodrop.Count())
+                        if (++i < columnsToDrop.Count())
                         {
-                            dropsb.Append(", ");
+                            dropSql.Append(", ");
                         }
                     }
 
                     _dbAccess.ParameterizedNonQuery(new ParameterizedQuery
                     {
-                        Query = dropsb.ToString()
+                        Query = dropSql.ToString()
                     });
                 }
             }

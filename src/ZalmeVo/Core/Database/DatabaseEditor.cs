@@ -8,6 +8,7 @@ using System.Security;
 using System.Text;
 using System.Windows;
 using System.Windows.Automation;
+using Shared.Core.Logging;
 using ZalmeVo.Annotations;
 using Attribute = System.Attribute;
 using System.ComponentModel.DataAnnotations;
@@ -28,7 +29,7 @@ namespace ZalmeVo.Core.Database
 
         private Type _modelType;
 
-        private Dictionary<Type, PropertyInfo[]> Models = new Dictionary<Type, PropertyInfo[]>();
+        private Dictionary<Type, PropertyInfo[]> _models = new Dictionary<Type, PropertyInfo[]>();
 
         public Type ModelType
         {
@@ -36,8 +37,8 @@ namespace ZalmeVo.Core.Database
             set
             {
                 _modelType = value;
-                if (!Models.ContainsKey(value))
-                    Models.Add(value,
+                if (!_models.ContainsKey(value))
+                    _models.Add(value,
                         value.GetProperties(BindingFlags.Public | BindingFlags.Instance)
                             .Where(pi => pi.GetCustomAttributes(typeof(NotMappedAttribute), true).Length == 0)
                             .ToArray());
@@ -61,7 +62,7 @@ namespace ZalmeVo.Core.Database
 
         private List<string> GetColumns()
         {
-            return Models[ModelType].Where(x => !x.PropertyType.ToString().Contains("List")).Select(p => p.Name).ToList();
+            return _models[ModelType].Where(x => !x.PropertyType.ToString().Contains("List")).Select(p => p.Name).ToList();
         }
 
         private List<KeyValuePair<string, object>> GetPairs(object obj, PropertyInfo[] properties = null)
@@ -70,7 +71,7 @@ namespace ZalmeVo.Core.Database
 
             if (properties == null)
             {
-                properties = Models[ModelType];
+                properties = _models[ModelType];
             }
 
             foreach (PropertyInfo pi in properties)
@@ -118,7 +119,7 @@ namespace ZalmeVo.Core.Database
                         }
                         catch (Exception e)
                         {
-                            Shared.Core.Logging.FrameworkLogger.Instance.Error(e, "Adding SecureString as plain text");
+                            FrameworkLogger.Instance.Error(e, "Adding SecureString as plain text");
                         }
                     }
                     else
@@ -151,27 +152,27 @@ namespace ZalmeVo.Core.Database
             StringBuilder sqlBuilder = new StringBuilder("INSERT INTO " + Table);
             StringBuilder columnBuilder = new StringBuilder("(");
             StringBuilder valueBuilder = new StringBuilder("(");
-            StringBuilder contraintUpdateBuilder = new StringBuilder(" ON DUPLICATE KEY UPDATE ");
+            StringBuilder constraintUpdateBuilder = new StringBuilder(" ON DUPLICATE KEY UPDATE ");
 
-            List<KeyValuePair<string, object>> Pairs = GetPairs(obj);
+            List<KeyValuePair<string, object>> pairs = GetPairs(obj);
 
-            foreach (KeyValuePair<string, object> pair in Pairs)
+            foreach (KeyValuePair<string, object> pair in pairs)
             {
                 try
                 {
                     columnBuilder.AppendFormat(" `{0}`", pair.Key);
                     valueBuilder.AppendFormat(" @{0}", pair.Key);
-                    contraintUpdateBuilder.AppendFormat(" `{0}` = VALUES(`{0}`)", pair.Key);
-                    if (!Pairs.Last().Key.Equals(pair.Key))
+                    constraintUpdateBuilder.AppendFormat(" `{0}` = VALUES(`{0}`)", pair.Key);
+                    if (!pairs.Last().Key.Equals(pair.Key))
                     {
                         columnBuilder.Append(",");
                         valueBuilder.Append(",");
-                        contraintUpdateBuilder.Append(",");
+                        constraintUpdateBuilder.Append(",");
                     }
                 }
                 catch (Exception e)
                 {
-                    Shared.Core.Logging.FrameworkLogger.Instance.Error(e);
+                    FrameworkLogger.Instance.Error(e);
                 }
             }
 
@@ -180,19 +181,19 @@ namespace ZalmeVo.Core.Database
             sqlBuilder.AppendFormat(" {0} VALUES {1}", columnBuilder.ToString(), valueBuilder.ToString());
             if (onDuplicateUpdate)
             {
-                sqlBuilder.AppendFormat(" {0}", contraintUpdateBuilder.ToString());
+                sqlBuilder.AppendFormat(" {0}", constraintUpdateBuilder.ToString());
             }
             sqlBuilder.Append(";");
 
             var queryParameters = new List<Interfaces.IQueryParameter>();
-            queryParameters.AddRange(Pairs.Select(pair => new Interfaces.QueryParameter(new StringBuilder("@").Append(pair.Key).ToString(), ValueToSql(pair.Value))).ToList());
+            queryParameters.AddRange(pairs.Select(pair => new Interfaces.QueryParameter("@" + pair.Key, ValueToSql(pair.Value))));
             var query = new Interfaces.ParameterizedQuery()
             {
                 Query = sqlBuilder.ToString(),
                 Parameters = queryParameters
             };
 
-            _host.ParameterizedNonQuery(Validate(query));
+            _host.ParameterizedNonQuery(query);
 
             InsertChildList<T>(obj);
         }
@@ -220,7 +221,7 @@ namespace ZalmeVo.Core.Database
 
         private void InsertChildList<T>(T obj)
         {
-            foreach (PropertyInfo pi in Models[ModelType].Where(x => x.PropertyType.Name.StartsWith("List")))
+            foreach (PropertyInfo pi in _models[ModelType].Where(x => x.PropertyType.Name.StartsWith("List")))
             { //Find "list" Properties
                 object val = pi.GetValue(obj);
                 if (val != null && ((IList)val).Count > 0 && InAssembly(((IList)val)[0].GetType()))
@@ -276,23 +277,15 @@ namespace ZalmeVo.Core.Database
             }
             if (value is TimeSpan)
             {
-                var ts = ((TimeSpan)value);
+                var ts = (TimeSpan)value;
                 if (ts.Days > 0)
                 {
-                    int totalHours = (int)(ts.Days * 24) + ts.Hours;
+                    int totalHours = ts.Days * 24 + ts.Hours;
                     return string.Format("{0}:{1}:{2}", totalHours, ts.Minutes, ts.Seconds);
                 }
             }
 
             return value.ToString();
-        }
-
-        /// <summary>
-        /// Every value stays a bound parameter, whatever text it holds.
-        /// </summary>
-        private Interfaces.IParameterizedQuery Validate(Interfaces.ParameterizedQuery pq)
-        {
-            return pq;
         }
 
         public dynamic SelectOne(int id = 1, string idColumnName = "id", bool returnDict = false, params string[] columnsToSelect)
@@ -304,7 +297,7 @@ namespace ZalmeVo.Core.Database
             }
             if (columnsToSelect.Length != 0)
             {
-                query = query.Replace("*", string.Join(", ", columnsToSelect.Select(column => column)));
+                query = query.Replace("*", string.Join(", ", columnsToSelect));
             }
             var getByIdQuery = new Interfaces.ParameterizedQuery
             {
@@ -341,7 +334,7 @@ namespace ZalmeVo.Core.Database
             }
             if (columnsToSelect.Length != 0)
             {
-                query = query.Replace("*", string.Join(", ", columnsToSelect.Select(column => column)));
+                query = query.Replace("*", string.Join(", ", columnsToSelect));
             }
             var getByIdQuery = new Interfaces.ParameterizedQuery
             {
@@ -417,7 +410,7 @@ namespace ZalmeVo.Core.Database
             }
             if (columnsToSelect.Length != 0)
             {
-                query = query.Replace("*", string.Join(", ", columnsToSelect.Select(column => column)));
+                query = query.Replace("*", string.Join(", ", columnsToSelect));
             }
             var getAllQuery = new Interfaces.ParameterizedQuery
             {
@@ -460,7 +453,7 @@ namespace ZalmeVo.Core.Database
             }
             if (columnsToSelect.Length != 0)
             {
-                query = query.Replace("*", string.Join(", ", columnsToSelect.Select(column => column)));
+                query = query.Replace("*", string.Join(", ", columnsToSelect));
             }
             var getAllQuery = new Interfaces.ParameterizedQuery
             {
@@ -525,13 +518,13 @@ namespace ZalmeVo.Core.Database
 
             string sql = $"Delete FROM {Table}  {criteria};";
 
-            var bulkContactQuery = new Interfaces.ParameterizedQuery
+            var deleteQuery = new Interfaces.ParameterizedQuery
             {
                 Query = sql,
                 Parameters = parameters
             };
 
-            _host.ParameterizedNonQuery(Validate(bulkContactQuery));
+            _host.ParameterizedNonQuery(deleteQuery);
         }
 
         public void DeleteIn(string ColumnName, List<dynamic> Values)
@@ -548,7 +541,7 @@ namespace ZalmeVo.Core.Database
             }
             else if (Values.OfType<int>().Any() || Values.OfType<long>().Any() || Values.OfType<float>().Any() || Values.OfType<double>().Any())
             {
-                criteria.AppendFormat("WHERE {0} in ({1})", ColumnName, string.Join(", ", Values.Select(s => s).ToArray()));
+                criteria.AppendFormat("WHERE {0} in ({1})", ColumnName, string.Join(", ", Values.ToArray()));
             }
             else if (Values.OfType<DateTime>().Any())
             {
@@ -562,12 +555,12 @@ namespace ZalmeVo.Core.Database
 
             string sql = string.Format("Delete FROM {0}  {1};", Table, criteria);
 
-            var deletequery = new Interfaces.ParameterizedQuery
+            var deleteQuery = new Interfaces.ParameterizedQuery
             {
                 Query = sql,
                 Parameters = parameters
             };
-            _host.ParameterizedNonQuery(Validate(deletequery));
+            _host.ParameterizedNonQuery(deleteQuery);
         }
 
         public void DeleteNotIn(string ColumnName, List<dynamic> Values)
@@ -581,7 +574,7 @@ namespace ZalmeVo.Core.Database
             }
             else if (Values.OfType<int>().Any() || Values.OfType<long>().Any() || Values.OfType<float>().Any() || Values.OfType<double>().Any())
             {
-                criteria.AppendFormat("WHERE {0} not in ({1})", ColumnName, string.Join(", ", Values.Select(s => s).ToArray()));
+                criteria.AppendFormat("WHERE {0} not in ({1})", ColumnName, string.Join(", ", Values.ToArray()));
             }
             else if (Values.OfType<DateTime>().Any())
             {
@@ -595,12 +588,12 @@ namespace ZalmeVo.Core.Database
 
             string sql = string.Format("Delete FROM {0}  {1};", Table, criteria);
 
-            var deletequery = new Interfaces.ParameterizedQuery
+            var deleteQuery = new Interfaces.ParameterizedQuery
             {
                 Query = sql,
                 Parameters = parameters
             };
-            _host.ParameterizedNonQuery(Validate(deletequery));
+            _host.ParameterizedNonQuery(deleteQuery);
         }
 
         public void TruncateTable()
@@ -622,7 +615,7 @@ namespace ZalmeVo.Core.Database
 
         private void DictToObject<T>(IDictionary<string, dynamic> dict, T obj)
         {
-            foreach (PropertyInfo propertyInfo in Models[ModelType])
+            foreach (PropertyInfo propertyInfo in _models[ModelType])
             {
                 if (dict.ContainsKey(propertyInfo.Name))
                 {
@@ -674,7 +667,7 @@ namespace ZalmeVo.Core.Database
                         }
                         catch (Exception e)
                         {
-                            Shared.Core.Logging.FrameworkLogger.Instance.Error(e, "Setting SecureString value to dictionary");
+                            FrameworkLogger.Instance.Error(e, "Setting SecureString value to dictionary");
                         }
                     }
                     else
