@@ -31,7 +31,7 @@ namespace ZalmeVo.Api
         /// </summary>
         private readonly IDictionary<string, string> _errorMessages;
         private bool _credentialsInvalid;
-        readonly string BelnetiaApiBaseUrl = Core.Config.ConfigManager.GetSetting("BelnetiaApiBaseUrl") ?? "https://unityapi.belnetiacloudav.com";
+        readonly string _belnetiaApiBaseUrl = Core.Config.ConfigManager.GetSetting("BelnetiaApiBaseUrl") ?? "https://unityapi.belnetiacloudav.com";
         
         public ApiCaller(ApiModel model)
         {
@@ -60,7 +60,7 @@ namespace ZalmeVo.Api
 					return null;
                 }
 				
-                var client = new RestClient(BelnetiaApiBaseUrl);
+                var client = new RestClient(_belnetiaApiBaseUrl);
                 client.UserAgent = GetUserAgentVersionString();
                 
                 request.AddHeader("Accept", "application/json");
@@ -145,7 +145,7 @@ namespace ZalmeVo.Api
                 {
                     var request = new RestRequest("service/api/health/ping", Method.GET);
 
-                    var client = new RestClient(BelnetiaApiBaseUrl);
+                    var client = new RestClient(_belnetiaApiBaseUrl);
                     client.UserAgent = GetUserAgentVersionString();
 
                     request.AddHeader("Accept", "application/json");
@@ -191,7 +191,7 @@ namespace ZalmeVo.Api
                 
                 _model.HasConnection = false;
                 
-                var client = new RestClient(BelnetiaApiBaseUrl);
+                var client = new RestClient(_belnetiaApiBaseUrl);
                 client.Authenticator = new HttpBasicAuthenticator(_model.ClientId, _model.ClientSecret);
                 
                 var request = new RestRequest("auth/token", Method.POST);
@@ -271,7 +271,7 @@ namespace ZalmeVo.Api
 
                 if (_model.CredsAvailable)
                 {
-                    var client = new RestClient(BelnetiaApiBaseUrl)
+                    var client = new RestClient(_belnetiaApiBaseUrl)
                     {
                         Authenticator = new HttpBasicAuthenticator(_model.ClientId, _model.ClientSecret)
                     };
@@ -349,7 +349,7 @@ namespace ZalmeVo.Api
         {
             foreach (var keyValuePair in _errorMessages)
             {
-                System.Windows.MessageBox.Show(keyValuePair.Key, keyValuePair.Value);
+                MessageBox.Show(keyValuePair.Key, keyValuePair.Value);
             }
             _errorMessages.Clear();
         }
@@ -461,7 +461,7 @@ namespace ZalmeVo.Api
         /// </summary>
         public IList<BelnetiaSkyStatusEndpoint> GetBelnetiaSkyStatusEndpoints()
         {
-            var sites = new List<BelnetiaSkyStatusEndpoint>();
+            var statuses = new List<BelnetiaSkyStatusEndpoint>();
             try
             {
                 if (_model.CredsAvailable)
@@ -475,10 +475,10 @@ namespace ZalmeVo.Api
                         JObject response = GetApiResponse(request);
                         // If a later page fails, the endpoints already gathered are returned as a
                         // partial result.
-                        if (response == null) return sites;
-                        var sitereturn = response["QueryResults"];
+                        if (response == null) return statuses;
+                        var queryResults = response["QueryResults"];
 
-                        sites.AddRange(sitereturn.Select(endpoint => endpoint.ToObject<BelnetiaSkyStatusEndpoint>()));
+                        statuses.AddRange(queryResults.Select(endpoint => endpoint.ToObject<BelnetiaSkyStatusEndpoint>()));
                         continuation = response["ContinuationURI"].ToString();
                         // ContinuationURI holds a full URI. Only the text after "Continuation=" is
                         // kept as the next token. For example, "...?Continuation=abc" becomes
@@ -488,7 +488,7 @@ namespace ZalmeVo.Api
                             : continuation.Substring(continuation.IndexOf("Continuation=", StringComparison.Ordinal))
                                 .Replace("Continuation=", "");
                     }
-                    return sites;
+                    return statuses;
                 }
             }
             catch (WebException ex)
@@ -502,7 +502,7 @@ namespace ZalmeVo.Api
                 FrameworkLogger.Instance.Error(e);
             }
             
-            return sites;
+            return statuses;
         }
 
         /// <summary>
@@ -511,7 +511,7 @@ namespace ZalmeVo.Api
         /// </summary>
         public IList<BelnetiaSkyStatusEndpoint> GetBelnetiaSkyStatusSites(string siteKeyCode)
         {
-            var sites = new List<BelnetiaSkyStatusEndpoint>();
+            var statuses = new List<BelnetiaSkyStatusEndpoint>();
 
             try
             {
@@ -538,10 +538,10 @@ namespace ZalmeVo.Api
                         try
                         {
                             JObject response = GetApiResponse(request);
-                            if (response == null) return sites;
-                            var siteReturn = response["QueryResults"];
+                            if (response == null) return statuses;
+                            var queryResults = response["QueryResults"];
 
-                            sites.AddRange(siteReturn.Select(endpoint => endpoint.ToObject<BelnetiaSkyStatusEndpoint>()));
+                            statuses.AddRange(queryResults.Select(endpoint => endpoint.ToObject<BelnetiaSkyStatusEndpoint>()));
                             continuation = response["ContinuationURI"].ToString();
                         }
                         catch (WebException ex)
@@ -562,7 +562,7 @@ namespace ZalmeVo.Api
                             : continuation.Substring(continuation.IndexOf("Continuation=", StringComparison.Ordinal))
                                 .Replace("Continuation=", "");
                     }
-                    return sites;
+                    return statuses;
                 }
             }
             catch (Exception e)
@@ -570,7 +570,7 @@ namespace ZalmeVo.Api
                 FrameworkLogger.Instance.Error(e);
             }
 
-            return sites;
+            return statuses;
         }
 
         /// <summary>
@@ -592,11 +592,10 @@ namespace ZalmeVo.Api
                         while (moreAvailable)
                         {
                             page++;
-                            var format = "{0:s}";
                             // The start date is 2000 minutes (about 33 hours) before the current
                             // UTC time, in the sortable "s" format, for example
                             // 2024-01-01T12:00:00. It is recomputed for every page.
-                            var fromDateTime = string.Format(format, DateTime.Now.ToUniversalTime().AddMinutes(-2000));
+                            var fromDateTime = string.Format("{0:s}", DateTime.Now.ToUniversalTime().AddMinutes(-2000));
 
                             var request = new RestRequest(
                                 $"service/api/console/gsm/{_model.ParentGsmKeyCode}/sites/{siteId}/threathistory?pageNr={page}&startDate={fromDateTime}");
@@ -672,15 +671,15 @@ namespace ZalmeVo.Api
         /// Assigns one policy to the endpoints given as a comma-separated id list. Unlike most
         /// methods here, it logs and then rethrows any exception, which resets the stack trace.
         /// </summary>
-        public void SetComputerPolicy(string siteID, string policyId, string endpointsList)
+        public void SetComputerPolicy(string siteId, string policyId, string endpointsList)
         {
             try
             {
                 if (_model.CredsAvailable)
                 {
-					FrameworkLogger.Instance.Debug("SetComputerPolicy: service/api/console/gsm/" + _model.ParentGsmKeyCode + "/sites/" + siteID + "/endpoints/policy");
+					FrameworkLogger.Instance.Debug("SetComputerPolicy: service/api/console/gsm/" + _model.ParentGsmKeyCode + "/sites/" + siteId + "/endpoints/policy");
                     var request =
-                        new RestRequest("service/api/console/gsm/" + _model.ParentGsmKeyCode + "/sites/" + siteID +
+                        new RestRequest("service/api/console/gsm/" + _model.ParentGsmKeyCode + "/sites/" + siteId +
                                         "/endpoints/policy", Method.PUT);
 
                     var body = new BelnetiaSetPolicy
@@ -716,7 +715,7 @@ namespace ZalmeVo.Api
             }
         }
 
-        public IList<BelnetiaPolicy> GetSitePolicies(string siteID)
+        public IList<BelnetiaPolicy> GetSitePolicies(string siteId)
         {
             var policies = new List<BelnetiaPolicy>();
 
@@ -725,15 +724,15 @@ namespace ZalmeVo.Api
                 if (_model.CredsAvailable)
                 {
                     var request =
-                        new RestRequest("service/api/console/gsm/" + _model.ParentGsmKeyCode + "/sites/" + siteID +
+                        new RestRequest("service/api/console/gsm/" + _model.ParentGsmKeyCode + "/sites/" + siteId +
                                         "/policies");
                     var response = GetApiResponse(request);
 
                     if (response == null) return policies;
 
-                    var policyr = response["Policies"];
+                    var policyTokens = response["Policies"];
 
-                    policies.AddRange(policyr.Select(policy => policy.ToObject<BelnetiaPolicy>()));
+                    policies.AddRange(policyTokens.Select(policy => policy.ToObject<BelnetiaPolicy>()));
 
                     return policies;
                 }
@@ -756,7 +755,7 @@ namespace ZalmeVo.Api
         /// Returns the policy whose DefaultSetting is true. On failure it returns an empty
         /// BelnetiaPolicy, but if the site has no default policy it returns null.
         /// </summary>
-        public BelnetiaPolicy GetSiteDefaultPolicy(string siteID)
+        public BelnetiaPolicy GetSiteDefaultPolicy(string siteId)
         {
             var policies = new List<BelnetiaPolicy>();
 
@@ -765,15 +764,15 @@ namespace ZalmeVo.Api
                 if (_model.CredsAvailable)
                 {
                     var request =
-                        new RestRequest("service/api/console/gsm/" + _model.ParentGsmKeyCode + "/sites/" + siteID +
+                        new RestRequest("service/api/console/gsm/" + _model.ParentGsmKeyCode + "/sites/" + siteId +
                                         "/policies");
                     var response = GetApiResponse(request);
 
                     if (response == null) return new BelnetiaPolicy();
 
-                    var policyr = response["Policies"];
+                    var policyTokens = response["Policies"];
 
-                    policies.AddRange(policyr.Select(policy => policy.ToObject<BelnetiaPolicy>()));
+                    policies.AddRange(policyTokens.Select(policy => policy.ToObject<BelnetiaPolicy>()));
 
                     return policies.FirstOrDefault(p => p.DefaultSetting);
                 }
@@ -801,17 +800,17 @@ namespace ZalmeVo.Api
             {
                 if (_model.CredsAvailable)
                 {
-                    var endpointlist = "";
+                    var endpointList = "";
                     foreach (var endpoint in endpoints)
                     {
-                        endpointlist += endpoint + ",";
+                        endpointList += endpoint + ",";
                     }
 
                     // Removes the trailing comma. With an empty list, the length is zero,
                     // Remove(-1) throws, and the exception is only logged.
-                    endpointlist = endpointlist.Remove(endpointlist.Length - 1);
+                    endpointList = endpointList.Remove(endpointList.Length - 1);
 
-                    var body = new BelnetiaGsmDeactivateEndpointList(endpointlist);
+                    var body = new BelnetiaGsmDeactivateEndpointList(endpointList);
 
                     RestRequest request =
                         new RestRequest("service/api/console/gsm/" + _model.ParentGsmKeyCode + "/sites/" +
@@ -933,14 +932,14 @@ namespace ZalmeVo.Api
             return new BelnetiaSkyStatusEndpoint();
         }
 
-        public BelnetiaSkyStatusEndpoint GetBelnetiaSkyStatusSiteEndpoint(string machineId, string endpointKeycode)
+        public BelnetiaSkyStatusEndpoint GetBelnetiaSkyStatusSiteEndpoint(string machineId, string siteKeyCode)
         {
             try
             {
                 if (_model.CredsAvailable)
                 {
                     RestRequest request =
-                        new RestRequest("service/api/status/site/" + endpointKeycode + "?machineId=" +
+                        new RestRequest("service/api/status/site/" + siteKeyCode + "?machineId=" +
                                         machineId);
                     JObject response = GetApiResponse(request);
 

@@ -61,7 +61,7 @@ namespace ZalmeVo.Database
             try
             {
                 var results = new List<string>();
-                var parameterizedQuery = new global::LabTech.Interfaces.ParameterizedQuery
+                var parameterizedQuery = new ParameterizedQuery
                 {
                     // Only non-empty site IDs whose joined site is not deactivated are returned.
                     // DISTINCT removes duplicates when several clients share a site.
@@ -88,7 +88,7 @@ namespace ZalmeVo.Database
             try
             {
                 var results = new List<string>();
-                var parameterizedQuery = new global::LabTech.Interfaces.ParameterizedQuery
+                var parameterizedQuery = new ParameterizedQuery
                 {
                     // Keycodes are not deduplicated; clients sharing a keycode yield repeated
                     // entries.

@@ -31,7 +31,7 @@ namespace ZalmeVo.Database
             try
             {
                 var results = new List<string>();
-                var parameterizedQuery = new global::LabTech.Interfaces.ParameterizedQuery
+                var parameterizedQuery = new ParameterizedQuery
                 {
                     Query = "SELECT `MachineId` FROM plugin_belnetia3_computers;"
                 };
@@ -62,7 +62,7 @@ namespace ZalmeVo.Database
             try
             {
                 var results = new Dictionary<string, int>();
-                var parameterizedQuery = new global::LabTech.Interfaces.ParameterizedQuery
+                var parameterizedQuery = new ParameterizedQuery
                 {
                     // The left join keeps rows whose computer is gone from the computers table;
                     // Name is then empty and only used in the duplicate log.
@@ -85,12 +85,12 @@ namespace ZalmeVo.Database
                     }
                     catch ( ArgumentException ex )
                     {
-                        int key;
+                        int existingComputerId;
                         // Fetches the ComputerId already stored under that key so the log names
                         // both computers.
-                        results.TryGetValue(row["MachineId"].ToString().ToLower(), out key);
+                        results.TryGetValue(row["MachineId"].ToString().ToLower(), out existingComputerId);
                         FrameworkLogger.Instance.Error( ex );
-                        FrameworkLogger.Instance.Info( string.Format( "Duplicate Machine Id({0}) found for {1}. Processing will not continue for this computer. Duplication for these ComputerID's:  {2} {3}", row[ "MachineId" ], row[ "Name" ], key, row[ "ComputerId" ] ) );
+                        FrameworkLogger.Instance.Info( string.Format( "Duplicate Machine Id({0}) found for {1}. Processing will not continue for this computer. Duplication for these ComputerID's:  {2} {3}", row[ "MachineId" ], row[ "Name" ], existingComputerId, row[ "ComputerId" ] ) );
                     }
                     catch ( Exception ex )
                     {

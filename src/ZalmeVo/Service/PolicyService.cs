@@ -60,25 +60,23 @@ namespace ZalmeVo.Service
                         // The split is a case-insensitive substring test on OS, so any OS string
                         // containing "server" counts as a server and every other one as a
                         // workstation; a null OS throws here.
-                        var serverEndpoints = computersInSite.Where(x => x.OS.ToLower().Contains("server"));
-                        var workstationEndpoints = computersInSite.Where(x => !x.OS.ToLower().Contains("server"));
+                        var serverComputers = computersInSite.Where(x => x.OS.ToLower().Contains("server"));
+                        var workstationComputers = computersInSite.Where(x => !x.OS.ToLower().Contains("server"));
 
                         // check if there are servers in the group
-                        if (serverEndpoints.Any())
+                        if (serverComputers.Any())
                         {
-                            // This instance is overwritten on the next line; the lookup gives null
-                            // when it fails, and these servers are then left as they are while the
-                            // other computers and sites go on.
-                            var serverPolicy = new BelnetiaPolicy();
+                            // The lookup gives null when it fails, and these servers are then left
+                            // as they are while the other computers and sites go on.
                             // The policy is resolved from the first server's client only, so every
                             // server in the site is assumed to share that client's settings.
-                            serverPolicy = GetServerPolicyForClient(serverEndpoints.First());
+                            var serverPolicy = GetServerPolicyForClient(serverComputers.First());
 
                             if (serverPolicy != null)
                             {
                                 // The remote call comes before the local update, so if it throws the
                                 // local table keeps its old policy name.
-                                apiCaller.SetComputerPolicy(siteId, serverPolicy.PolicyId, serverEndpoints.Select(c => c.EndpointId).ToList());
+                                apiCaller.SetComputerPolicy(siteId, serverPolicy.PolicyId, serverComputers.Select(c => c.EndpointId).ToList());
 
                                 //Update local Database
                                 var db = ControlCenter.ControlCenterInstance.DatabaseAccess;
@@ -87,7 +85,7 @@ namespace ZalmeVo.Service
                                 // escaped and spliced into the SQL text, not bound as a parameter.
                                 var q = new ParameterizedQuery()
                                 {
-                                    Query = "UPDATE `plugin_belnetia3_Computers`  SET `ComputerLevelPolicySetting`=0, PolicyName='" + EscapeSqlString(serverPolicy.PolicyName) + "' WHERE `ComputerId` IN (" + String.Join(",", serverEndpoints.Select(c => c.ComputerId).ToList()) + ");"
+                                    Query = "UPDATE `plugin_belnetia3_Computers`  SET `ComputerLevelPolicySetting`=0, PolicyName='" + EscapeSqlString(serverPolicy.PolicyName) + "' WHERE `ComputerId` IN (" + String.Join(",", serverComputers.Select(c => c.ComputerId).ToList()) + ");"
                                 };
 
                                 db.ParameterizedNonQuery(q);
@@ -95,24 +93,23 @@ namespace ZalmeVo.Service
                         }
 
                         //check if there are workstations in the group
-                        if (workstationEndpoints.Any())
+                        if (workstationComputers.Any())
                         {
-                            // This instance is overwritten on the next line; a failed lookup gives
-                            // null, and these workstations are then left as they are.
-                            var workstationPolicy = new BelnetiaPolicy();
+                            // A failed lookup gives null, and these workstations are then left as
+                            // they are.
                             // As with servers, only the first workstation's client decides the
                             // policy for every workstation in the site.
-                            workstationPolicy = GetWorkstationPolicyForClient(workstationEndpoints.First());
+                            var workstationPolicy = GetWorkstationPolicyForClient(workstationComputers.First());
 
                             if (workstationPolicy != null)
                             {
-                                apiCaller.SetComputerPolicy(siteId, workstationPolicy.PolicyId, workstationEndpoints.Select(c => c.EndpointId).ToList());
+                                apiCaller.SetComputerPolicy(siteId, workstationPolicy.PolicyId, workstationComputers.Select(c => c.EndpointId).ToList());
 
                                 //Update local database 
                                 var db = ControlCenter.ControlCenterInstance.DatabaseAccess;
                                 var q = new ParameterizedQuery()
                                 {
-                                    Query = "UPDATE `plugin_belnetia3_Computers`  SET `ComputerLevelPolicySetting`=0, PolicyName='" + EscapeSqlString(workstationPolicy.PolicyName) + "' WHERE `ComputerId` IN (" + String.Join(",", workstationEndpoints.Select(c => c.ComputerId).ToList()) + ");"
+                                    Query = "UPDATE `plugin_belnetia3_Computers`  SET `ComputerLevelPolicySetting`=0, PolicyName='" + EscapeSqlString(workstationPolicy.PolicyName) + "' WHERE `ComputerId` IN (" + String.Join(",", workstationComputers.Select(c => c.ComputerId).ToList()) + ");"
                                 };
 
                                 db.ParameterizedNonQuery(q);
@@ -140,9 +137,9 @@ namespace ZalmeVo.Service
         /// <summary>
         /// Gets the workstation policy name for a given client or parent client removing any computerlevel remnant.
         /// </summary>
-        /// <param name="client"></param>
+        /// <param name="computer"></param>
         /// <returns></returns>
-        private static BelnetiaPolicy GetWorkstationPolicyForClient(DashboardComputersComputer client)
+        private static BelnetiaPolicy GetWorkstationPolicyForClient(DashboardComputersComputer computer)
         {
             // Any failure (no client row, no matching policy, API error) is logged and gives null.
             try
@@ -151,7 +148,7 @@ namespace ZalmeVo.Service
                 // the client's own workstation name, then the global setting, and last the literal
                 // 'Global Server'.
                 var query =
-                                @"SELECT IF(ClientLevelPolicySetting = 1, SiteDefaultPolicyName, IF(WorkstationPolicyName IS NOT NULL AND WorkstationPolicyName != '', WorkstationPolicyName, IF((SELECT WorkstationPolicyName FROM plugin_belnetia3_settings) IS NOT NULL AND(SELECT WorkstationPolicyName FROM plugin_belnetia3_settings) != '', (SELECT WorkstationPolicyName FROM plugin_belnetia3_settings), 'Global Server') ) ) AS WorkstationPolicyName FROM plugin_belnetia3_clients WHERE ClientId = " + client.ClientId;
+                                @"SELECT IF(ClientLevelPolicySetting = 1, SiteDefaultPolicyName, IF(WorkstationPolicyName IS NOT NULL AND WorkstationPolicyName != '', WorkstationPolicyName, IF((SELECT WorkstationPolicyName FROM plugin_belnetia3_settings) IS NOT NULL AND(SELECT WorkstationPolicyName FROM plugin_belnetia3_settings) != '', (SELECT WorkstationPolicyName FROM plugin_belnetia3_settings), 'Global Server') ) ) AS WorkstationPolicyName FROM plugin_belnetia3_clients WHERE ClientId = " + computer.ClientId;
 
                 var dataTable = ControlCenter.ControlCenterInstance.DatabaseAccess.ParameterizedQuery(new ParameterizedQuery() { Query = query }).Tables[0];
 
@@ -162,13 +159,13 @@ namespace ZalmeVo.Service
 
                 // First throws when the site has no policy with that exact name, so this also ends
                 // as null.
-                var policy = apiCaller.GetSitePolicies(client.BelnetiaSiteId).First(x => x.PolicyName == dataRow["WorkstationPolicyName"].ToString());
+                var policy = apiCaller.GetSitePolicies(computer.BelnetiaSiteId).First(x => x.PolicyName == dataRow["WorkstationPolicyName"].ToString());
 
                 return policy;
             }
             catch (Exception ex)
             {
-                FrameworkLogger.Instance.Error(ex, "Error getting workstation policy for client " + client.ClientId);
+                FrameworkLogger.Instance.Error(ex, "Error getting workstation policy for client " + computer.ClientId);
             }
 
             return null;
@@ -177,15 +174,15 @@ namespace ZalmeVo.Service
         /// <summary>
         /// Gets the server policy name for a given client or parent client removing any computerlevel remnant.
         /// </summary>
-        /// <param name="client"></param>
+        /// <param name="computer"></param>
         /// <returns></returns>
-        private static BelnetiaPolicy GetServerPolicyForClient(DashboardComputersComputer client)
+        private static BelnetiaPolicy GetServerPolicyForClient(DashboardComputersComputer computer)
         {
             try
             {
                 // Same precedence as the workstation lookup, using the server columns.
                 var query =
-                                @"SELECT IF(ClientLevelPolicySetting = 1, SiteDefaultPolicyName, IF(ServerPolicyName IS NOT NULL AND ServerPolicyName != '', ServerPolicyName, IF((SELECT ServerPolicyName FROM plugin_belnetia3_settings) IS NOT NULL AND(SELECT ServerPolicyName FROM plugin_belnetia3_settings) != '', (SELECT ServerPolicyName FROM plugin_belnetia3_settings), 'Global Server') ) ) AS ServerPolicyName FROM plugin_belnetia3_clients WHERE ClientId = " + client.ClientId;
+                                @"SELECT IF(ClientLevelPolicySetting = 1, SiteDefaultPolicyName, IF(ServerPolicyName IS NOT NULL AND ServerPolicyName != '', ServerPolicyName, IF((SELECT ServerPolicyName FROM plugin_belnetia3_settings) IS NOT NULL AND(SELECT ServerPolicyName FROM plugin_belnetia3_settings) != '', (SELECT ServerPolicyName FROM plugin_belnetia3_settings), 'Global Server') ) ) AS ServerPolicyName FROM plugin_belnetia3_clients WHERE ClientId = " + computer.ClientId;
 
                 var dataTable = ControlCenter.ControlCenterInstance.DatabaseAccess.ParameterizedQuery(new ParameterizedQuery() { Query = query }).Tables[0];
 
@@ -195,14 +192,14 @@ namespace ZalmeVo.Service
 
                 // The "as String" cast gives null for a DBNull value, so no policy matches and the
                 // lookup returns null.
-                var policy = apiCaller.GetSitePolicies(client.BelnetiaSiteId).First(x => x.PolicyName == dataRow["ServerPolicyName"] as String);
+                var policy = apiCaller.GetSitePolicies(computer.BelnetiaSiteId).First(x => x.PolicyName == dataRow["ServerPolicyName"] as String);
 
                 return policy;
 
             }
             catch (Exception ex)
             {
-                FrameworkLogger.Instance.Error(ex, "Error getting server policy for client " + client.ClientId);
+                FrameworkLogger.Instance.Error(ex, "Error getting server policy for client " + computer.ClientId);
             }
 
             return null;
