@@ -246,9 +246,9 @@ namespace ZalmeVo.Dashboard.Clients
 			var dayList = new List<string>();
 			// Days 1 to 28 exist in every month, so this list fits any cycle. ResetMonthDays then
 			// widens it for an annual month.
-			for (int numDays = 1; numDays <= 28; numDays++)
+			for (int day = 1; day <= 28; day++)
 			{
-				dayList.Add(numDays.ToString());
+				dayList.Add(day.ToString());
 			}
 			BillingDateDaysList = dayList;
 			
@@ -488,9 +488,9 @@ namespace ZalmeVo.Dashboard.Clients
 			if (SelectedBillingDateMonth.Length == 3)
 			{
 				var dayList = new List<string>();
-				for (int numDays = 1; numDays <= numValidDays; numDays++)
+				for (int day = 1; day <= numValidDays; day++)
 				{
-					dayList.Add(numDays.ToString());
+					dayList.Add(day.ToString());
 				}
 				BillingDateDaysList = dayList;
 			}

@@ -10,6 +10,7 @@ using System.Threading.Tasks;
 using System.Windows;
 using System.Windows.Controls;
 using LabTech.Interfaces;
+using Shared.Core.Logging;
 using ZalmeVo.Annotations;
 using ZalmeVo.Api;
 using ZalmeVo.Core;
@@ -32,7 +33,7 @@ namespace ZalmeVo.Dashboard.Computers
         private readonly DatabaseContext _databaseContext;
         private Modal _customerSupportDiagnosticsEmailModal;
         public CustomerSupportDiagnosticsEmailUserControl CustomerSupportDiagnosticsEmailUserControl { get; set; }
-        private Modal _assignComputerPolicyUserControl;
+        private Modal _assignComputerPolicyModal;
         public AssignComputerPolicyUserControl AssignComputerPolicyUserControl { get; set; }
         private List<DashboardComputersComputer> _allComputers;
         public List<DashboardComputersComputer> AllComputers
@@ -142,7 +143,7 @@ namespace ZalmeVo.Dashboard.Computers
             }
             catch (Exception e)
             {
-                Shared.Core.Logging.FrameworkLogger.Instance.Error(e, "Error in constructor ");
+                FrameworkLogger.Instance.Error(e, "Error in constructor ");
             }
         }
 
@@ -164,12 +165,12 @@ namespace ZalmeVo.Dashboard.Computers
                 else
                 {
                     var datetime = Convert.ToDateTime(refreshString);
-                    LastDataRefreshDate = datetime.ToString(System.Threading.Thread.CurrentThread.CurrentCulture) + " UTC";
+                    LastDataRefreshDate = datetime.ToString(Thread.CurrentThread.CurrentCulture) + " UTC";
                 }
             }
             catch (Exception e)
             {
-                Shared.Core.Logging.FrameworkLogger.Instance.Error(e, "Error getting last refresh");
+                FrameworkLogger.Instance.Error(e, "Error getting last refresh");
             }
         }
 
@@ -186,7 +187,7 @@ namespace ZalmeVo.Dashboard.Computers
             }
             catch (Exception e)
             {
-                Shared.Core.Logging.FrameworkLogger.Instance.Error(e, "Error updating view");
+                FrameworkLogger.Instance.Error(e, "Error updating view");
             }
         }
 
@@ -222,7 +223,7 @@ namespace ZalmeVo.Dashboard.Computers
             }
             catch (Exception e)
             {
-                Shared.Core.Logging.FrameworkLogger.Instance.Error(e, "Error setting filter ");
+                FrameworkLogger.Instance.Error(e, "Error setting filter ");
             }
             finally
             {
@@ -242,7 +243,7 @@ namespace ZalmeVo.Dashboard.Computers
             }
             catch (Exception e)
             {
-                Shared.Core.Logging.FrameworkLogger.Instance.Error(e, "Error Running Poll Management Console ");
+                FrameworkLogger.Instance.Error(e, "Error Running Poll Management Console ");
             }
         }
 
@@ -281,7 +282,7 @@ namespace ZalmeVo.Dashboard.Computers
             }
             catch (Exception e)
             {
-                Shared.Core.Logging.FrameworkLogger.Instance.Error(e, "Error Running Deep Scan ");
+                FrameworkLogger.Instance.Error(e, "Error Running Deep Scan ");
             }
         }
 
@@ -313,7 +314,7 @@ namespace ZalmeVo.Dashboard.Computers
             }
             catch (Exception e)
             {
-                Shared.Core.Logging.FrameworkLogger.Instance.Error(e, "Error Running Run Scan With Cleanup ");
+                FrameworkLogger.Instance.Error(e, "Error Running Run Scan With Cleanup ");
             }
         }
 
@@ -367,7 +368,7 @@ namespace ZalmeVo.Dashboard.Computers
             }
             catch (Exception e)
             {
-                Shared.Core.Logging.FrameworkLogger.Instance.Error(e, "Error Running Customer Support Diagnostic ");
+                FrameworkLogger.Instance.Error(e, "Error Running Customer Support Diagnostic ");
             }
         }
 
@@ -401,7 +402,7 @@ namespace ZalmeVo.Dashboard.Computers
             }
             catch (Exception e)
             {
-                Shared.Core.Logging.FrameworkLogger.Instance.Error(e, "Error enabling Auto Deploy ");
+                FrameworkLogger.Instance.Error(e, "Error enabling Auto Deploy ");
             }
         }
 
@@ -429,7 +430,7 @@ namespace ZalmeVo.Dashboard.Computers
             }
             catch (Exception e)
             {
-                Shared.Core.Logging.FrameworkLogger.Instance.Error(e, "Error disabling Auto Deploy ");
+                FrameworkLogger.Instance.Error(e, "Error disabling Auto Deploy ");
             }
         }
 
@@ -459,7 +460,7 @@ namespace ZalmeVo.Dashboard.Computers
             }
             catch (Exception e)
             {
-                Shared.Core.Logging.FrameworkLogger.Instance.Error(e, "Error disabling Automate scans ");
+                FrameworkLogger.Instance.Error(e, "Error disabling Automate scans ");
             }
         }
 
@@ -488,7 +489,7 @@ namespace ZalmeVo.Dashboard.Computers
             }
             catch (Exception e)
             {
-                Shared.Core.Logging.FrameworkLogger.Instance.Error(e, "Error enabling Automate scans ");
+                FrameworkLogger.Instance.Error(e, "Error enabling Automate scans ");
             }
         }
 
@@ -509,7 +510,7 @@ namespace ZalmeVo.Dashboard.Computers
                 // as "Name:Id", for example "PC1:42". Computers without one are reported only when
                 // none of the selected computers has an endpoint. In a mixed selection they are
                 // left out of the prompt and the work.
-                var endpointsToRemove = new List<string>();
+                var computersToDeactivate = new List<string>();
                 var nonGsmEndpoints = new List<string>();
                 var siteIds = new List<string>();
 
@@ -517,7 +518,7 @@ namespace ZalmeVo.Dashboard.Computers
                 {
                     if (!string.IsNullOrEmpty(computer.EndpointId))
                     {
-                        endpointsToRemove.Add(computer.ComputerName + ":" + computer.ComputerId.ToString());
+                        computersToDeactivate.Add(computer.ComputerName + ":" + computer.ComputerId.ToString());
 
                         var siteId = computerIdSiteIdList[computer.ComputerId.ToString()];
                         if (!siteIds.Contains(siteId))
@@ -529,13 +530,13 @@ namespace ZalmeVo.Dashboard.Computers
                     }
                 }
 
-                if (endpointsToRemove.Count > 0)
+                if (computersToDeactivate.Count > 0)
                 {
                     if (MessageBox.Show("Are you sure you would like to Deactivate the the following computers?"
                         + Environment.NewLine + Environment.NewLine +
                         "Note: Deactivation disables Auto Deploy, sends an Uninstall command to the endpoint and removes the endpoint entry from the Management Portal, freeing a license seat." + Environment.NewLine
                         + Environment.NewLine
-                        + string.Join(", ", endpointsToRemove) + " " + Environment.NewLine,
+                        + string.Join(", ", computersToDeactivate) + " " + Environment.NewLine,
                         "Belnetia", MessageBoxButton.YesNo) == MessageBoxResult.Yes)
                     {
                         UiServices.SetBusyState();
@@ -576,7 +577,7 @@ namespace ZalmeVo.Dashboard.Computers
                                 }
                                 catch (Exception ex)
                                 {
-                                    Shared.Core.Logging.FrameworkLogger.Instance.Error(ex, "Error deactivating endpoint " + computer.ComputerName + " ");
+                                    FrameworkLogger.Instance.Error(ex, "Error deactivating endpoint " + computer.ComputerName + " ");
                                     error = true;
                                 }
                             }
@@ -598,7 +599,7 @@ namespace ZalmeVo.Dashboard.Computers
                             {
                                 AuditAction = action.ActionId,
                                 UserID = Convert.ToInt32(ControlCenter.ControlCenterInstance.UserId),
-                                Message = "Deactivated the following computers: " + string.Join(" , ", endpointsToRemove)
+                                Message = "Deactivated the following computers: " + string.Join(" , ", computersToDeactivate)
                             }, false);
 
                         foreach (var c in SelectedComputers)
@@ -622,7 +623,7 @@ namespace ZalmeVo.Dashboard.Computers
             }
             catch (Exception e)
             {
-                Shared.Core.Logging.FrameworkLogger.Instance.Error(e, "Error deactivating endpoints ");
+                FrameworkLogger.Instance.Error(e, "Error deactivating endpoints ");
             }
         }
 
@@ -673,7 +674,7 @@ namespace ZalmeVo.Dashboard.Computers
             }
             catch (Exception e)
             {
-                Shared.Core.Logging.FrameworkLogger.Instance.Error(e, "Error running script ");
+                FrameworkLogger.Instance.Error(e, "Error running script ");
             }
         }
 
@@ -706,7 +707,7 @@ namespace ZalmeVo.Dashboard.Computers
             }
             catch (Exception e)
             {
-                Shared.Core.Logging.FrameworkLogger.Instance.Error(e, "Error getting site id list ");
+                FrameworkLogger.Instance.Error(e, "Error getting site id list ");
             }
             return nameValueCollection;
         }
@@ -742,13 +743,13 @@ namespace ZalmeVo.Dashboard.Computers
             {
                 AssignComputerPolicyUserControl = new AssignComputerPolicyUserControl(SelectedComputers);
 
-                _assignComputerPolicyUserControl = new Modal(ControlCenter.ControlCenterInstance.DashboardNavigationUserControl, AssignComputerPolicyUserControl);
-                _assignComputerPolicyUserControl.Show();
+                _assignComputerPolicyModal = new Modal(ControlCenter.ControlCenterInstance.DashboardNavigationUserControl, AssignComputerPolicyUserControl);
+                _assignComputerPolicyModal.Show();
                 AssignComputerPolicyUserControl.SaveEventHandler += (sender, args) =>
                 {
-                    _assignComputerPolicyUserControl.Hide();
+                    _assignComputerPolicyModal.Hide();
 
-                    _assignComputerPolicyUserControl = null;
+                    _assignComputerPolicyModal = null;
                     AssignComputerPolicyUserControl = null;
 
                     Refresh();
@@ -756,15 +757,15 @@ namespace ZalmeVo.Dashboard.Computers
 
                 AssignComputerPolicyUserControl.CancelEventHandler += (sender, args) =>
                 {
-                    _assignComputerPolicyUserControl.Hide();
+                    _assignComputerPolicyModal.Hide();
 
-                    _assignComputerPolicyUserControl = null;
+                    _assignComputerPolicyModal = null;
                     AssignComputerPolicyUserControl = null;
                 };
             }
             catch (Exception e)
             {
-                Shared.Core.Logging.FrameworkLogger.Instance.Error(e, "Error showing policy dialog ");
+                FrameworkLogger.Instance.Error(e, "Error showing policy dialog ");
             }
         }
 
@@ -789,7 +790,7 @@ namespace ZalmeVo.Dashboard.Computers
             }
             catch (Exception e)
             {
-                Shared.Core.Logging.FrameworkLogger.Instance.Error(e, "Error removing policy ");
+                FrameworkLogger.Instance.Error(e, "Error removing policy ");
             }
         }
         #endregion
@@ -819,7 +820,7 @@ namespace ZalmeVo.Dashboard.Computers
             }
             catch (Exception e)
             {
-                Shared.Core.Logging.FrameworkLogger.Instance.Error(e, null);
+                FrameworkLogger.Instance.Error(e, null);
             }
         }
 
@@ -848,7 +849,7 @@ namespace ZalmeVo.Dashboard.Computers
                     return;
 
                 var userClientIds = ControlCenter.ControlCenterInstance.UserSecClientsList.Split(',');
-                BgComputers = ((System.Collections.IEnumerable)computers).Cast<DashboardComputersComputer>().Where(c => userClientIds.Contains(c.ClientId)).ToList();
+                BgComputers = computers.Cast<DashboardComputersComputer>().Where(c => userClientIds.Contains(c.ClientId)).ToList();
 
                 UpdateLastRefreshDateTimeStamp();
 
@@ -899,7 +900,7 @@ namespace ZalmeVo.Dashboard.Computers
                     // The cancel flag is reset through the child the dialog actually holds,
                     // because that view model belongs to the first refresh, not to the local
                     // loader.
-                    var ctx = (((object)_loaderDialog.GetChild() as CancelLoaderView)?.DataContext) as CancelLoaderViewModel;
+                    var ctx = (_loaderDialog.GetChild() as CancelLoaderView)?.DataContext as CancelLoaderViewModel;
                     if (ctx != null) ctx.Cancelling = false;
 
                     _loaderDialog.Hide();
@@ -907,7 +908,7 @@ namespace ZalmeVo.Dashboard.Computers
             }
             catch (Exception e)
             {
-                Shared.Core.Logging.FrameworkLogger.Instance.Error(e, "Error loading location data");
+                FrameworkLogger.Instance.Error(e, "Error loading location data");
             }
         }
 
@@ -926,7 +927,7 @@ namespace ZalmeVo.Dashboard.Computers
             }
             catch (Exception e)
             {
-                Shared.Core.Logging.FrameworkLogger.Instance.Error(e, "Error cancelling load ");
+                FrameworkLogger.Instance.Error(e, "Error cancelling load ");
             }
         }
 
@@ -974,14 +975,14 @@ namespace ZalmeVo.Dashboard.Computers
                      {
                          if (task.IsFaulted)
                          {
-                             Shared.Core.Logging.FrameworkLogger.Instance.Error(task.Exception, "Error loading computer data ");
+                             FrameworkLogger.Instance.Error(task.Exception, "Error loading computer data ");
                          }
                          onCompleteAction?.Invoke();
                      }, uiScheduler);
             }
             catch (Exception e)
             {
-                Shared.Core.Logging.FrameworkLogger.Instance.Error(e, null);
+                FrameworkLogger.Instance.Error(e, null);
             }
         }
         #endregion

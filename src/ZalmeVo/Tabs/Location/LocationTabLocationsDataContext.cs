@@ -57,19 +57,19 @@ namespace ZalmeVo.Tabs.Location
 			Model.Save();
 		}
 		
-		private void ModelPropertyChangedEvent(object sender, PropertyChangedEventArgs propertyChangedEventArgs)
+		private void OnModelPropertyChanged(object sender, PropertyChangedEventArgs propertyChangedEventArgs)
 		{
 			SaveDataAsync(null);
 		}
 
 		public void ActivateSaveOnPropertyChanged()
 		{
-			Model.PropertyChanged += ModelPropertyChangedEvent;
+			Model.PropertyChanged += OnModelPropertyChanged;
 		}
 
 		public void DeactivateSaveOnPropertyChanged()
 		{
-			Model.PropertyChanged -= ModelPropertyChangedEvent;
+			Model.PropertyChanged -= OnModelPropertyChanged;
 		}
 
 		// ReSharper disable once UnusedParameter.Local

@@ -2,6 +2,7 @@ using System;
 using System.Collections.Generic;
 using System.ComponentModel;
 using System.Runtime.CompilerServices;
+using LabTech.Interfaces;
 using ZalmeVo.Annotations;
 using ZalmeVo.Core;
 using ZalmeVo.Core.Interfaces;
@@ -63,12 +64,12 @@ namespace ZalmeVo.Tabs.Location
 			{
 				return;
 			}
-			var tmpValue = new global::LabTech.Interfaces.ParameterizedQuery
+			var query = new ParameterizedQuery
 			{
 				Query = "SELECT IFNULL(ExcludeAutoDeploy, 1) AS ExcludeAutoDeploy FROM `plugin_belnetia3_locations` WHERE `LocationId` = @LocationId;",
-				Parameters = new List<global::LabTech.Interfaces.IQueryParameter> { new global::LabTech.Interfaces.QueryParameter("@LocationId", LocationId.ToString()) }
+				Parameters = new List<IQueryParameter> { new QueryParameter("@LocationId", LocationId.ToString()) }
 			};
-			var dataTable = ControlCenter.ControlCenterInstance.DatabaseAccess.ParameterizedQuery(tmpValue).Tables[0];
+			var dataTable = ControlCenter.ControlCenterInstance.DatabaseAccess.ParameterizedQuery(query).Tables[0];
 
 
 			//if dataTable.Rows.Count == 0, this location is stored with default values (IE. it has not been saved)
@@ -79,16 +80,16 @@ namespace ZalmeVo.Tabs.Location
 				return;
 			}
 
-			var tmpLocation = dataTable.Rows[0];
-			ExcludeAutoDeploy = Convert.ToBoolean(tmpLocation["ExcludeAutoDeploy"]);
+			var row = dataTable.Rows[0];
+			ExcludeAutoDeploy = Convert.ToBoolean(row["ExcludeAutoDeploy"]);
 		}
 
 		public void Save()
 		{
-			var tmpValue = new global::LabTech.Interfaces.ParameterizedQuery();
-			tmpValue.Query = "INSERT INTO `plugin_belnetia3_locations` (LocationId, ExcludeAutoDeploy) VALUES (@LocationId, @ExcludeAutoDeploy) ON DUPLICATE KEY UPDATE ExcludeAutoDeploy = VALUES(ExcludeAutoDeploy);";
-			tmpValue.Parameters = new System.Collections.Generic.List<global::LabTech.Interfaces.IQueryParameter> { new global::LabTech.Interfaces.QueryParameter("@LocationId", LocationId.ToString()), new global::LabTech.Interfaces.QueryParameter("@ExcludeAutoDeploy", HelperMethods.BooleanToString(ExcludeAutoDeploy)), };
-			ControlCenter.ControlCenterInstance.DatabaseAccess.ParameterizedNonQuery(tmpValue);
+			var query = new ParameterizedQuery();
+			query.Query = "INSERT INTO `plugin_belnetia3_locations` (LocationId, ExcludeAutoDeploy) VALUES (@LocationId, @ExcludeAutoDeploy) ON DUPLICATE KEY UPDATE ExcludeAutoDeploy = VALUES(ExcludeAutoDeploy);";
+			query.Parameters = new List<IQueryParameter> { new QueryParameter("@LocationId", LocationId.ToString()), new QueryParameter("@ExcludeAutoDeploy", HelperMethods.BooleanToString(ExcludeAutoDeploy)), };
+			ControlCenter.ControlCenterInstance.DatabaseAccess.ParameterizedNonQuery(query);
 		}
 
 		[NotifyPropertyChangedInvocator]

@@ -11,9 +11,9 @@ namespace ZalmeVo.Tabs.Location
 	{
 		private readonly int _locationId;
 
-		public LocationTabLocationsUserControl(int locationLocationId)
+		public LocationTabLocationsUserControl(int locationId)
 		{
-			_locationId = locationLocationId;
+			_locationId = locationId;
 			InitializeComponent();
 		}
 

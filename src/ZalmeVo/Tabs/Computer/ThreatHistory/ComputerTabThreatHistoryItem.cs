@@ -13,17 +13,13 @@ namespace ZalmeVo.Tabs.Computer.ThreatHistory
 
         public void CreateRandom(Random random)
         {
-            var tempDate = DateTime.Now;
             // Next(60) gives 0 to 59, so the date lands between now and 59 days ago.
-            tempDate = tempDate.AddDays(-random.Next(60));
             // The "o" format writes ISO 8601 with the local offset, for example
             // 2019-02-25T10:15:30.0000000+01:00.
-            FirstSeen = tempDate.ToString("o");
+            FirstSeen = DateTime.Now.AddDays(-random.Next(60)).ToString("o");
 
             // LastSeen is drawn separately from FirstSeen, so FirstSeen can fall after LastSeen.
-            tempDate = DateTime.Now;
-            tempDate = tempDate.AddDays(-random.Next(60));
-            LastSeen = tempDate.ToString("o");
+            LastSeen = DateTime.Now.AddDays(-random.Next(60)).ToString("o");
 
             FileName = new[] { "bad.exe", "trojan.exe", "xxx.exe", "porn.exe", "badfile.sh" }[random.Next(5)];
             // PathName is indexed apart from FileName, so the path need not end in the chosen file
