@@ -8,9 +8,9 @@ namespace Shared.Models
         public int BelnetiaAssignedId { get; set; }
 
         /// <summary>
-        /// Picks an ID from 1 to 7. It is named CreateRandomVersion, not CreateRandom.
+        /// Picks an ID from 1 to 7.
         /// </summary>
-        public void CreateRandomVersion(Random random)
+        public void CreateRandom(Random random)
         {
             var belnetiaAssignedIds = new[] { 1, 2, 3, 4, 5, 6, 7 };
 

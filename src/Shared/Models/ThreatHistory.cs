@@ -22,11 +22,11 @@ namespace Shared.Models
         public void CreateRandom(Random random)
         {
             var lastSeens = new[] { new DateTime(2019,2,25) , new DateTime(2018,12,24), new DateTime(2018,12,23), new DateTime(2019,2,22), new DateTime(2019,2,21), new DateTime(2019,1,25), new DateTime(2019,1,14) };
-            var lastSeenLikelihoods = new[] { 1, 2, 3, 4, 5, 6, 7 };
+            var threatsPerDayValues = new[] { 1, 2, 3, 4, 5, 6, 7 };
 
             LastSeen = lastSeens[random.Next(7)];
             // ThreatsPerDay gets 1 to 7, drawn independently of LastSeen.
-            ThreatsPerDay = lastSeenLikelihoods[random.Next(7)];
+            ThreatsPerDay = threatsPerDayValues[random.Next(7)];
 
         }
 

@@ -63,17 +63,17 @@ namespace ZalmeVo.LabTech.Monitors
             }
         }
         /// <summary>
-        /// Monitor defined by SQL; MonitorManager runs monitorData only when no agent named
+        /// Monitor defined by SQL; MonitorManager runs monitorSql only when no agent named
         /// monitorName exists yet.
         /// </summary>
-        public Monitor(string monitorName, string monitorData, string alertTemplateName = null, string alertTemplateSql = null, string alertTemplateScriptName = null, int alertAction = -1)
+        public Monitor(string monitorName, string monitorSql, string alertTemplateName = null, string alertTemplateSql = null, string alertTemplateScriptName = null, int alertAction = -1)
         {
             IsAutomateXmlMonitor = false;
             // Overwrite is true from both constructors, so existing monitors are rewritten and
             // reset unless a caller clears it.
             Overwrite = true;
             MonitorName = monitorName;
-            MonitorSql = monitorData;
+            MonitorSql = monitorSql;
 
             if (alertTemplateName != null)
             {
